@@ -1,0 +1,37 @@
+namespace GarroRo.Core.Domain;
+
+/// <summary>
+/// A store purchase requested by the account (remnawave-account's catalog + pay + tariffs endpoints).
+/// The wire adapter speaks the endpoint contracts; the viewmodel decides how the outcome is presented.
+/// </summary>
+
+/// <summary>
+/// The result of a purchase call. <see cref="Outcome"/> is what most callers branch on: <c>Switched</c> /
+/// <c>Purchased</c> mean the SUBSCRIPTION carries the request from the call onwards (new devices and traffic
+/// included); <c>NeedsPayment</c> means the order is waiting for a payment-system payment — the client polls for
+/// the resulting change (<see cref="SubscriptionMonitor"/>).
+/// </summary>
+public sealed record DeviceSlotPurchase(PurchaseOutcome Outcome, int? NewLimit, long? ChargedKopeks, long? BalanceKopeks);
+
+/// <summary>The endpoint's answer turned into a typed reason, so the viewmodel can tell whose fault it is.</summary>
+public sealed class DevicePurchaseException(
+    DevicePurchaseError error, string? detail, DeviceSlotQuote? newQuote = null, long? balanceKopeks = null)
+    : Exception(detail is null ? $"purchase failure: {error}" : $"purchase failure: {error} - {detail}")
+{
+    /// <summary>
+    /// Fixed at construction, so a handler can branch on the reason without parsing Message, which
+    /// only folds error and detail into text.
+    /// </summary>
+    public DevicePurchaseError Error { get; } = error;
+    /// <summary>
+    /// The endpoint's own wording, null when it gave none; when null the message carries just the
+    /// error name.
+    /// </summary>
+    public string? Detail { get; } = detail;
+
+    /// <summary>For <see cref="DevicePurchaseError.QuoteChanged"/> — the quote the endpoint wants to be accepted instead.</summary>
+    public DeviceSlotQuote? NewQuote { get; } = newQuote;
+
+    /// <summary>For <see cref="DevicePurchaseError.InsufficientBalance"/> — what the balance actually was.</summary>
+    public long? BalanceKopeks { get; } = balanceKopeks;
+}
