@@ -101,7 +101,7 @@ public sealed class BedolagaDeviceService : IDeviceService
             if (fresh.TotalPriceKopeks != confirmed.TotalPriceKopeks
                 || fresh.CurrentLimit != confirmed.CurrentLimit)
             {
-                throw new DevicePurchaseException(DevicePurchaseError.PriceChanged, freshQuote: fresh);
+                throw new DevicePurchaseException(DevicePurchaseError.PriceChanged, newQuote: fresh);
             }
 
             var balance = await GetBalanceKopeksAsync(cancellationToken).ConfigureAwait(false);
@@ -174,9 +174,9 @@ public sealed class BedolagaDeviceService : IDeviceService
                 Changed?.Invoke(this, EventArgs.Empty);
                 return new DeviceSlotPurchase(
                     PurchaseOutcome.Completed,
-                    newLimit: confirmedLimit,
-                    priceKopeks: null,
-                    balanceKopeks: null);
+                    NewLimit: confirmedLimit,
+                    ChargedKopeks: null,
+                    BalanceKopeks: null);
             }
         }
         catch (Exception ex) when (ex is BedolagaApiException or HttpRequestException or TaskCanceledException)
@@ -184,7 +184,7 @@ public sealed class BedolagaDeviceService : IDeviceService
             // Could not verify either — the interpretation stays "status unknown".
         }
 
-        return new DeviceSlotPurchase(PurchaseOutcome.StatusUnknown, null, null, null);
+        return new DeviceSlotPurchase(PurchaseOutcome.Unknown, null, null, null);
     }
 
     /// <summary>

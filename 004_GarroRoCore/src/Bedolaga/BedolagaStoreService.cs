@@ -41,12 +41,12 @@ public sealed partial class BedolagaStoreService : IStoreService
             ? (options.Tariffs ?? Array.Empty<TariffDto>()).Select(Map).ToList()
             : new List<StoreTariff>();
         return new StoreCatalog(
-            isTariffsMode: isTariffs,
-            tariffs: tariffs,
-            balanceKopeks: options.BalanceKopeks,
-            hasSubscription: options.HasSubscription,
-            subscriptionStatus: options.SubscriptionStatus,
-            currentTariffId: options.CurrentTariffId);
+            TariffsMode: isTariffs,
+            Tariffs: tariffs,
+            BalanceKopeks: options.BalanceKopeks,
+            HasSubscription: options.HasSubscription,
+            SubscriptionStatus: options.SubscriptionStatus,
+            CurrentTariffId: options.CurrentTariffId);
     }
 
     /// Незавершённая покупка того же тарифа и срока получает прежний ключ
@@ -58,7 +58,7 @@ public sealed partial class BedolagaStoreService : IStoreService
         var action = StorePolicy.ActionFor(catalog, tariff);
         // Only a tariff the policy lets the user continue with, and a period with a positive
         // price, can be quoted.
-        if (action != PurchaseAction.Continue || period.PriceKopeks <= 0)
+        if (action != StoreAction.Buy || period.PriceKopeks <= 0)
             throw new BillingException(BillingError.QuoteUnavailable);
 
         var (total, discount, balance, fromPreview) = await PriceAsync(catalog, tariff, period, cancellationToken);
@@ -151,10 +151,10 @@ public sealed partial class BedolagaStoreService : IStoreService
             Name: t.Name,
             Description: string.IsNullOrWhiteSpace(t.Description) ? null : t.Description.Trim(),
             IsHighlighted: t.IsHighlighted,
-            TrafficLimit: t.IsUnlimitedTraffic ? null : t.TrafficLimitLabel,
+            TrafficLabel: t.IsUnlimitedTraffic ? null : t.TrafficLimitLabel,
             IsUnlimitedTraffic: t.IsUnlimitedTraffic,
             DeviceLimit: t.DeviceLimit,
-            ServerCount: t.ServersCount,
+            ServersCount: t.ServersCount,
             ServerNames: (t.Servers ?? Array.Empty<TariffServerDto>())
                 .Select(s => s.Name).OfType<string>().Where(n => n.Length > 0).ToList(),
             Periods: (t.Periods ?? Array.Empty<TariffPeriodDto>())

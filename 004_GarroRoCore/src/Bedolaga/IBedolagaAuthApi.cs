@@ -50,7 +50,7 @@ public interface IBedolagaCabinetApi
     /// <summary>
     /// The amount is in kopeks, so 150 roubles is 15000.
     /// </summary>
-    Task<TopUpResultDto> CreateTopUpAsync(long amountKopeks, string method, string option, CancellationToken cancellationToken);
+    Task<TopUpResultDto> CreateTopUpAsync(long amountKopeks, string method, string? option, CancellationToken cancellationToken);
     Task<PendingPaymentListDto> GetPendingPaymentsAsync(CancellationToken cancellationToken);
     Task<PaymentCheckDto> CheckPaymentAsync(string method, long paymentId, CancellationToken cancellationToken);
 
@@ -65,7 +65,7 @@ public interface IBedolagaStoreApi
     Task<PurchaseOptionsDto> GetPurchaseOptionsAsync(CancellationToken cancellationToken);
 
     /// <summary>Exact charge for a tariff/term.</summary>
-    Task<TariffPreviewDto> PreviewTariffAsync(int tariffId, int periodDays, CancellationToken cancellationToken);
+    Task<TariffPreviewDto?> PreviewTariffAsync(int tariffId, int periodDays, CancellationToken cancellationToken);
 
     /// <summary>
     /// The checkout id is passed with every purchase call, so repeated sends can be tied to one

@@ -256,7 +256,7 @@ public sealed partial class SessionService(
         CancellationToken ct = cts.Token;
         // Stops 15 s before the server's expiry; e.g. ExpiresIn of 300 s gives a 285 s polling
         // window.
-        DateTimeOffset deadline = _time.GetUtcNow() + link.ExpiresIn - TimeSpan.FromSeconds(15);
+        DateTimeOffset deadline = _time.GetUtcNow() + TimeSpan.FromSeconds(link.ExpiresIn) - TimeSpan.FromSeconds(15);
         TimeSpan delay = TimeSpan.FromMilliseconds(AuthorizationCopy.MinPollIntervalMilliseconds);
         string? error = null;
 

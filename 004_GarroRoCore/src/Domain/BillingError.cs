@@ -13,4 +13,10 @@ public enum BillingError
     NoCheckoutUrl,
     /// <summary>The price quote could not be obtained before any purchase request.</summary>
     QuoteUnavailable,
+    /// <summary>The server refused to price the chosen tariff and period.</summary>
+    PlanUnavailable,
+    /// <summary>
+    /// No server preview, and a plan change on an existing subscription cannot be priced locally.
+    /// </summary>
+    IncompatiblePlanChange,
 }

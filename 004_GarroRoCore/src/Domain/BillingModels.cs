@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 
 namespace GarroRo.Core.Domain
 {
@@ -6,7 +7,7 @@ namespace GarroRo.Core.Domain
     /// Amounts are whole kopeks in a long, so 150.50 rubles is carried as 15050 and no fractional
     /// money value is ever stored.
     /// </summary>
-    public sealed record TopUpInvoice(string PaymentId, Uri PaymentUrl, long AmountKopeks);
+    public sealed record TopUpInvoice(string PaymentId, Uri? PaymentUrl, long AmountKopeks);
     public sealed record PendingPayment(
         long Id,
         string Method,
@@ -25,12 +26,36 @@ namespace GarroRo.Core.Domain
     public sealed record RenewalOption(int PeriodDays, long PriceKopeks, int DiscountPercent, long? OriginalPriceKopeks, bool IsHighlighted);
     public sealed record RenewalResult(PurchaseOutcome Outcome, DateTimeOffset? NewEndDate, long? ChargedKopeks);
 
+    /// <summary>A top-up method with its limits, its options and its suggested amounts.</summary>
+    public sealed record PaymentMethod(
+        string Id,
+        string Name,
+        string Description,
+        long MinKopeks,
+        long MaxKopeks,
+        IReadOnlyList<PaymentOption> Options,
+        IReadOnlyList<long> QuickAmountsKopeks);
+    public sealed record PaymentOption(string Id, string Name);
+
+    /// <summary>
+    /// One line of the balance history; a positive amount is income, a negative one spending.
+    /// </summary>
+    public sealed record BalanceTransaction(string Type, long AmountKopeks, string? Description, DateTimeOffset? CreatedAt);
+
     /// <summary>
     /// Carries the current balance with the error, so a caller can show it when BalanceKopeks is
     /// set.
     /// </summary>
     public sealed class BillingException : Exception
     {
+        public BillingException(BillingError error, string? detail = null, long? balanceKopeks = null)
+            : base(detail is null ? $"billing failure: {error}" : $"billing failure: {error} - {detail}")
+        {
+            Error = error;
+            Detail = detail;
+            BalanceKopeks = balanceKopeks;
+        }
+
         public BillingError Error { get; }
         public string? Detail { get; }
         public long? BalanceKopeks { get; }

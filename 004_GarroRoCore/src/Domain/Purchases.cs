@@ -15,7 +15,7 @@ public sealed record DeviceSlotPurchase(PurchaseOutcome Outcome, int? NewLimit, 
 
 /// <summary>The endpoint's answer turned into a typed reason, so the viewmodel can tell whose fault it is.</summary>
 public sealed class DevicePurchaseException(
-    DevicePurchaseError error, string? detail, DeviceSlotQuote? newQuote = null, long? balanceKopeks = null)
+    DevicePurchaseError error, string? detail = null, DeviceSlotQuote? newQuote = null, long? balanceKopeks = null)
     : Exception(detail is null ? $"purchase failure: {error}" : $"purchase failure: {error} - {detail}")
 {
     /// <summary>

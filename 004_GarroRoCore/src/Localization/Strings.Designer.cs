@@ -850,6 +850,12 @@ namespace GarroRo.Core.Localization {
             }
         }
         
+        public static string LoginLinkExpired {
+            get {
+                return ResourceManager.GetString("LoginLinkExpired", resourceCulture);
+            }
+        }
+        
         public static string LoginPending {
             get {
                 return ResourceManager.GetString("LoginPending", resourceCulture);
@@ -1423,6 +1429,12 @@ namespace GarroRo.Core.Localization {
         public static string StoreDevices {
             get {
                 return ResourceManager.GetString("StoreDevices", resourceCulture);
+            }
+        }
+        
+        public static string StoreDiscount {
+            get {
+                return ResourceManager.GetString("StoreDiscount", resourceCulture);
             }
         }
         

@@ -17,7 +17,7 @@ public sealed class FileAboutDocuments : IAboutDocuments
     /// </summary>
     public static string FileName(AboutDocument document) => document switch
     {
-        AboutDocument.GplLicense => "LICENSE-GPL-3.0.txt",
+        AboutDocument.License => "LICENSE-GPL-3.0.txt",
         _ => "NOTICE.md"
     };
 

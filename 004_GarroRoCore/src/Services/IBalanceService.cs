@@ -32,7 +32,7 @@ public interface IBalanceService
     /// Limits come from the method list; the amount is in kopeks.
     /// </summary>
     Task<TopUpInvoice> CreateTopUpAsync(
-        PaymentMethod method, PaymentOption option, long amountKopeks, CancellationToken cancellationToken);
+        PaymentMethod method, PaymentOption? option, long amountKopeks, CancellationToken cancellationToken);
 
     Task<IReadOnlyList<PendingPayment>> GetPendingPaymentsAsync(CancellationToken cancellationToken);
     /// <summary>

@@ -6,6 +6,6 @@ namespace GarroRo.Core.Services;
 public interface ISecretStore
 {
     Task SaveAsync(string key, string secret, CancellationToken cancellationToken);
-    Task<string> ReadAsync(string key, CancellationToken cancellationToken);
+    Task<string?> ReadAsync(string key, CancellationToken cancellationToken);
     Task DeleteAsync(string key, CancellationToken cancellationToken);
 }

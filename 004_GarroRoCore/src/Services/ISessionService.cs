@@ -9,7 +9,7 @@ public interface ISessionService : IAccountService
     /// <summary>
     /// The sign-in address handed out by BeginLoginAsync while a login is still pending.
     /// </summary>
-    Uri PendingLoginUri { get; }
+    Uri? PendingLoginUri { get; }
     event EventHandler<SessionSnapshot> StateChanged;
     
     /// <summary>

@@ -19,7 +19,7 @@ public sealed class UnavailableBalanceService : IBalanceService
     public Task<IReadOnlyList<PaymentMethod>> GetPaymentMethodsAsync(CancellationToken cancellationToken)
         => throw new NotSupportedException();
 
-    public Task<TopUpInvoice> CreateTopUpAsync(PaymentMethod method, PaymentOption option,
+    public Task<TopUpInvoice> CreateTopUpAsync(PaymentMethod method, PaymentOption? option,
         long amountKopeks, CancellationToken cancellationToken)
         => throw new NotSupportedException();
 

@@ -1,5 +1,4 @@
 using GarroRo.Core.Domain;
-using GarroRo.Core.Routing;
 using GarroRo.Core.Subscriptions;
 using GarroRo.Core.Services;
 

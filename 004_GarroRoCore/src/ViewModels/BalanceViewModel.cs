@@ -216,7 +216,7 @@ public sealed partial class BalanceViewModel : PageViewModel
             // The amount is parsed again from the current text; it cannot differ from the
             // confirmed one, since editing the text cancels the confirmation.
             var invoice = await _balance.CreateTopUpAsync(
-                SelectedMethod!.Method, SelectedOption?.Option, ParseAmount()!.Value);
+                SelectedMethod!.Method, SelectedOption?.Option, ParseAmount()!.Value, CancellationToken.None);
             // Cleared only after the request succeeds; if it throws, the catch clears it.
             IsConfirming = false;
 
@@ -274,7 +274,7 @@ public sealed partial class BalanceViewModel : PageViewModel
         if (item is null) return;
         try
         {
-            var payment = await _balance.CheckPaymentAsync(item.Payment);
+            var payment = await _balance.CheckPaymentAsync(item.Payment, CancellationToken.None);
             ShowStatus(payment?.IsPaid == true
                 ? DisplayFormat.Format(Strings.BalancePaid, DisplayFormat.Rubles(payment.AmountKopeks))
                 : Strings.BalanceNotPaidYet, isError: false);

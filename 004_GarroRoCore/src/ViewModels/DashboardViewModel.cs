@@ -251,8 +251,8 @@ public sealed partial class DashboardViewModel : PageViewModel, IDisposable
         _lastAccountSync = _time.GetUtcNow();
         if (signedIn) MarkSynced(subscription);
 
-        var noAccess = subscription.Status is SubscriptionStatus.None
-            or SubscriptionStatus.Expired or SubscriptionStatus.Banned;
+        var noAccess = subscription.Status is SubscriptionStatus.Absent
+            or SubscriptionStatus.Expired or SubscriptionStatus.Suspended;
 
         // Kept in a field because ApplyFilter, called later and on every search change, shows this
         // reason for an empty list.
@@ -766,6 +766,8 @@ public sealed partial class DashboardViewModel : PageViewModel, IDisposable
         SignInCommand.NotifyCanExecuteChanged();
         SignOutCommand.NotifyCanExecuteChanged();
     }
+
+    private bool CanCopyId() => Profile.TelegramId is not null;
 
     [RelayCommand(CanExecute = nameof(CanCopyId))]
     private Task CopyIdAsync() => _clipboard.SetTextAsync(Profile.TelegramId!.Value.ToString());

@@ -42,6 +42,8 @@ public sealed partial class ServerItemViewModel : ObservableObject
 
     public bool HasProtocol => !string.IsNullOrEmpty(Server.Protocol);
 
+    public bool HasLatency => LatencyMs is not null;
+
     public string LatencyText => DisplayFormat.Latency(LatencyMs);
 
     /// <summary>Signal bars: 0 when unknown, 4 under 80 ms, 3 under 150 ms, 2 under 300 ms, otherwise 1.</summary>

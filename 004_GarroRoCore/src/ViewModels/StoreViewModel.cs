@@ -107,13 +107,13 @@ public sealed partial class StorePeriodItem : ObservableObject
         Owner = owner;
         Period = period;
         PeriodText = DisplayFormat.PeriodDays(period.Days);
-        PriceText = DisplayFormat.Rub(period.Price);
+        PriceText = DisplayFormat.Rubles(period.PriceKopeks);
         // Optional prices become empty strings rather than null, so bindings can test for
         // emptiness.
-        OldPriceText = period.OldPrice is { } old ? DisplayFormat.Rub(old) : string.Empty;
-        PerMonthText = period.PerMonth is { } perMonth ? DisplayFormat.Rub(perMonth) : string.Empty;
+        OldPriceText = period.OriginalPriceKopeks is { } old ? DisplayFormat.Rubles(old) : string.Empty;
+        PerMonthText = period.PricePerMonthKopeks is { } perMonth ? DisplayFormat.Rubles(perMonth) : string.Empty;
         // A discount of zero or less shows no text.
-        DiscountText = period.Discount is { } d and > 0 ? DisplayFormat.Format(Strings.StoreDiscount, d) : string.Empty;
+        DiscountText = period.DiscountPercent is { } d and > 0 ? DisplayFormat.Format(Strings.StoreDiscount, d) : string.Empty;
     }
 
     public StoreTariffItem Owner { get; }

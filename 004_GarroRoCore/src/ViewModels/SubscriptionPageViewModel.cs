@@ -18,7 +18,7 @@ public sealed partial class RenewalOptionItem(RenewalOption option) : Observable
 
     public string PriceText { get; } = DisplayFormat.Rubles(option.PriceKopeks);
 
-    public string? OldPriceText { get; } = DisplayFormat.Rubles(option.OldPriceKopeks);
+    public string? OldPriceText { get; } = DisplayFormat.Rubles(option.OriginalPriceKopeks);
 
     public string? DiscountText { get; } = DisplayFormat.Discount(option.DiscountPercent);
 
@@ -123,7 +123,7 @@ public sealed partial class SubscriptionPageViewModel(
             var card = Card;
             // Reading Card into a local before the await keeps the same card instance whether or
             // not the fetch succeeds.
-            card.Apply(await _subscription.GetSubscriptionAsync(cancellationToken), _time.GetUtcNow(), withActions: true);
+            card.Apply(await _subscription.GetSubscriptionAsync(cancellationToken), _time.GetUtcNow(), signedIn: true);
             IsLoaded = true;
             // A successful card load is the only place that lifts the unknown-charge block set
             // after a renewal.
