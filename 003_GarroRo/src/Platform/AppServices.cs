@@ -109,7 +109,7 @@ public static class AppServices
     }
 
     /// <summary>
-    /// Without deployment configuration, or off Windows, the app runs offline with
+    /// Without deployment configuration the app runs offline with
     /// stub services and an empty server catalogue. The base address comes from the
     /// env var `BEDOLAGA_API_BASE_URL` and `deployment.json`.
     /// </summary>
@@ -122,8 +122,8 @@ public static class AppServices
 
         // The stubs cover every interface the real branch registers, because the view models
         // resolve them either way. A service added below needs a stub here too, or startup fails
-        // offline and off Windows.
-        if (options is null || !OperatingSystem.IsWindows())
+        // offline.
+        if (options is null)
         {
             services.AddSingleton<ISessionService, UnconfiguredSessionService>();
             services.AddSingleton<ISubscriptionService, UnconfiguredSubscriptionService>();

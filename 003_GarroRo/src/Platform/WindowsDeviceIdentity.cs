@@ -10,9 +10,9 @@ internal static class WindowsDeviceIdentity
 {
     public static DeviceIdentity Load(string fallbackDirectory)
     {
-        // Prefers the machine GUID from the registry; a missing or blank value falls back to a
-        // stored file.
-        var machineId = Microsoft.Win32.Registry.GetValue(
+        // Prefers the machine GUID from the registry; a missing or blank value, or no registry,
+        // falls back to a stored file.
+        var machineId = !OperatingSystem.IsWindows() ? null : Microsoft.Win32.Registry.GetValue(
             @"HKEY_LOCAL_MACHINE\SOFTWARE\Microsoft\Cryptography",
             "MachineGuid",
             null) as string;

@@ -7,7 +7,7 @@ using GarroRo.Core.Services;
 namespace GarroRo.Core.Connection;
 
 /// <summary>
-/// Drives the lifecycle: Disconnected → Preparing → Connecting → Connected → (Error).
+/// Drives the lifecycle: Disconnected → Connecting → Connected → (Failed).
 /// Talks to the engine only through <see cref="IEngineRuntime"/>.
 /// </summary>
 public sealed class EngineConnectionManager(
@@ -70,9 +70,8 @@ public sealed class EngineConnectionManager(
                 // restart as a drop.
                 StopHealthMonitor();
 
-                // Already connected: this is a reconnect, so it goes straight to Connecting.
-                var reconnecting = Current.State == ConnectionState.Connected;
-                Publish(new ConnectionSnapshot(reconnecting ? ConnectionState.Connecting : ConnectionState.Preparing, server));
+                // A first connect and a reconnect alike show Connecting until the tunnel is up.
+                Publish(new ConnectionSnapshot(ConnectionState.Connecting, server));
 
                 var profile = _profiles(server.Id);
                 if (profile == null)
@@ -109,7 +108,7 @@ public sealed class EngineConnectionManager(
 
                 _latencyMs = latency;
                 var since = _time.GetUtcNow();
-                Publish(new ConnectionSnapshot(ConnectionState.Connected, server, Since: since));
+                Publish(new ConnectionSnapshot(ConnectionState.Connected, server, ConnectedSince: since));
                 StartHealthMonitor(server);
 
                 // Engaged after Connected is published; a failure leaves the tunnel up and only
@@ -123,7 +122,7 @@ public sealed class EngineConnectionManager(
                     }
                     catch (PrivilegedServiceException ex)
                     {
-                        Publish(new ConnectionSnapshot(ConnectionState.Connected, server, Since: since,
+                        Publish(new ConnectionSnapshot(ConnectionState.Connected, server, ConnectedSince: since,
                             Error: DisplayFormat.Format(Strings.KillSwitchFailed, ex.Message)));
                     }
                 }
@@ -131,7 +130,7 @@ public sealed class EngineConnectionManager(
             catch (OperationCanceledException)
             {
                 // Cancellation tears down whatever partly started and reports Disconnected rather
-                // than Error before rethrowing.
+                // than Failed before rethrowing.
                 await ShutDownAsync();
                 Publish(ConnectionSnapshot.Disconnected);
                 throw;
@@ -187,9 +186,9 @@ public sealed class EngineConnectionManager(
         if (Current.State != ConnectionState.Connected)
             return null;
 
-        // The runtime yields (down, up); TrafficStats takes up first.
+        // The runtime yields (down, up), the order TrafficStats takes them in.
         var (down, up) = _runtime.Traffic;
-        return new TrafficStats(up, down, _latencyMs);
+        return new TrafficStats(down, up, _latencyMs);
     }
 
     public void Dispose() => StopHealthMonitor();
@@ -201,7 +200,7 @@ public sealed class EngineConnectionManager(
         // failure.
         if (_killSwitchEngaged)
             error += " " + Strings.SettingsKillSwitchBlocking;
-        Publish(new ConnectionSnapshot(ConnectionState.Error, Server: server, Error: error, Dropped: dropped));
+        Publish(new ConnectionSnapshot(ConnectionState.Failed, Server: server, Error: error, Dropped: dropped));
     }
 
     private async Task ShutDownAsync()
@@ -284,7 +283,7 @@ public sealed class EngineConnectionManager(
                         return;
 
                     // Stop ourselves before reporting, so nothing later cancels
-                    // the Error snapshot this drop produces.
+                    // the Failed snapshot this drop produces.
                     _health = null;
                     await FailAsync(server, reason, dropped: true);
                     return;

@@ -11,10 +11,10 @@ namespace GarroRo.Core.Privileged;
 /// </summary>
 public interface IPrivilegedService
 {
-    Task<PrivilegedStatus> GetStatusAsync(CancellationToken cancellationToken);
+    Task<PrivilegedStatus?> GetStatusAsync(CancellationToken cancellationToken);
 
     /// <param name="coreConfig">
-    /// The complete mihomo YAML the service must run.
+    /// The complete Xray JSON config the service must run.
     /// </param>
     Task StartTunAsync(string coreConfig, CancellationToken cancellationToken);
 

@@ -28,6 +28,6 @@ public interface IConnectionManager
     /// </summary>
     Task DisconnectAsync(CancellationToken cancellationToken);
 
-    /// <summary>One stats sample.</summary>
-    TrafficStats GetStats();
+    /// <summary>One stats sample; null when there is none.</summary>
+    TrafficStats? GetStats();
 }

@@ -106,7 +106,7 @@ public sealed class SubscriptionServerCatalog : IServerCatalog
             throw new ServerCatalogException(ServerCatalogError.EmptyResponse);
         }
         var result = parser.Parse(text);
-        if (result.Format is not (SubscriptionFormat.V2Ray or SubscriptionFormat.SingBoxJson))
+        if (result.Format is not (SubscriptionFormat.Links or SubscriptionFormat.XrayJson))
         {
             throw new ServerCatalogException(ServerCatalogError.UnsupportedFormat);
         }
@@ -126,6 +126,10 @@ public sealed class SubscriptionServerCatalog : IServerCatalog
             // An XrayJson result without entries, or any other format, counts as "no JSON
             // endpoint".
             return parsed is { Format: SubscriptionFormat.XrayJson, Entries.Count: > 0 } ? parsed : null;
+        }
+        catch (HttpRequestException ex) when (SubscriptionFeedClient.IsBlocked(ex))
+        {
+            throw new ServerCatalogException(ServerCatalogError.InsecureLink, ex);
         }
         catch (HttpRequestException ex) when (!SubscriptionFeedClient.IsBlocked(ex))
         {
@@ -165,7 +169,7 @@ public sealed class SubscriptionServerCatalog : IServerCatalog
             var (country, city, name) = ServerRemark.Parse(entry.Remarks);
             entries[id] = entry;
             // With no city in the remark, the host address stands in as the location.
-            servers.Add(new VpnServer(id, country, city.Length > 0 ? city : entry.Address, name,
+            servers.Add(new VpnServer(id, country, name, city.Length > 0 ? city : entry.Address,
                 ServerSource.Bedolaga, entry.Label));
         }
         // The dictionary is fully built before being published, so lookups never see it
@@ -177,9 +181,17 @@ public sealed class SubscriptionServerCatalog : IServerCatalog
     private async Task<Uri> GetLinkAsync(CancellationToken cancellationToken)
     {
         var details = await api.GetConnectionLinkAsync(cancellationToken);
-        if (!Uri.TryCreate(details.Link, UriKind.Absolute, out var uri))
+        if (string.IsNullOrWhiteSpace(details.SubscriptionUrl))
         {
-            throw new ServerCatalogException(ServerCatalogError.InvalidLink);
+            // Without a plain link, say why: the panel hides it, offers only the Happ crypto link, or
+            // there is no subscription at all.
+            throw new ServerCatalogException(details.HideLink ? ServerCatalogError.LinkHidden
+                : !string.IsNullOrWhiteSpace(details.HappCryptoLink) ? ServerCatalogError.CryptoLinkOnly
+                : ServerCatalogError.NoSubscription);
+        }
+        if (!Uri.TryCreate(details.SubscriptionUrl, UriKind.Absolute, out var uri))
+        {
+            throw new ServerCatalogException(ServerCatalogError.InsecureLink);
         }
         return uri;
     }

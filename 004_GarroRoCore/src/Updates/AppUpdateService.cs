@@ -149,7 +149,8 @@ public sealed class AppUpdateService : IAppUpdateService
     private static bool IsExpected(Exception ex) => ex is IOException or HttpRequestException
         or JsonException or CryptographicException or UnauthorizedAccessException
         or ArgumentException or InvalidOperationException or OperationCanceledException
-        or TimeoutException or System.ComponentModel.Win32Exception;
+        or TimeoutException or System.ComponentModel.Win32Exception
+        or InvalidDataException or FormatException;
     /// <summary>
     /// Invoked on the calling thread, which may be a worker thread during download.
     /// </summary>

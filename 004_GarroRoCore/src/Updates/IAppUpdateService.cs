@@ -4,9 +4,9 @@ public interface IAppUpdateService
 {
     UpdateSnapshot Current { get; }
 
-    Uri ReleaseNotes { get; }
+    Uri? ReleaseNotes { get; }
 
-    event EventHandler<UpdateSnapshot> Changed;
+    event EventHandler<UpdateSnapshot>? Changed;
 
     /// <summary>
     /// Refreshes Current and raises Changed; InstallAsync acts on an available update.
