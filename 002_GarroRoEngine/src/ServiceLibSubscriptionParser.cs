@@ -25,11 +25,11 @@ public sealed class ServiceLibSubscriptionParser : ISubscriptionParser
         // real first character and an all-whitespace payload counts as empty.
         var text = content.Trim();
         if (text.Length == 0)
-            return new SubscriptionParseResult(SubscriptionFormat.PlainLinks, []);
+            return new SubscriptionParseResult(SubscriptionFormat.Links, []);
 
         var format = Detect(text);
 
-        if (format == SubscriptionFormat.SingBoxJson)
+        if (format == SubscriptionFormat.Json)
         {
             // Only a JSON array that yields at least one entry is reported as XrayJson. An object,
             // an empty array or invalid JSON falls through and is returned under the detected
@@ -39,7 +39,7 @@ public sealed class ServiceLibSubscriptionParser : ISubscriptionParser
                 return new SubscriptionParseResult(SubscriptionFormat.XrayJson, configs);
         }
 
-        if (format != SubscriptionFormat.PlainLinks)
+        if (format != SubscriptionFormat.Links)
         {
             // A panel has handed us something other than links. Such a payload
             // has no raw endpoint to ping, so it is flagged rather than parsed -
@@ -58,24 +58,24 @@ public sealed class ServiceLibSubscriptionParser : ISubscriptionParser
         if (lines.Count == 0 && !ServiceLib.Common.Utils.IsBase64String(text))
             lines = ParseLines(ServiceLib.Common.Utils.Base64Decode(text));
 
-        var resolved = lines.Count > 0 ? SubscriptionFormat.PlainLinks : SubscriptionFormat.Unknown;
+        var resolved = lines.Count > 0 ? SubscriptionFormat.Links : SubscriptionFormat.Unknown;
         return new SubscriptionParseResult(resolved, lines);
     }
 
     private static SubscriptionFormat Detect(string text)
     {
         if (text.StartsWith('<'))
-            return SubscriptionFormat.Base64Links;
+            return SubscriptionFormat.Html;
 
         if (text.StartsWith('{') || text.StartsWith('['))
-            return SubscriptionFormat.SingBoxJson;
+            return SubscriptionFormat.Json;
 
         // The "\nproxies:" check catches a top-level key that is not on the first line. Ordinal
         // comparison makes the match case-sensitive.
         return text.StartsWith("proxies:", System.StringComparison.Ordinal) ||
                text.Contains("\nproxies:", System.StringComparison.Ordinal)
-            ? SubscriptionFormat.Clash
-            : SubscriptionFormat.PlainLinks;
+            ? SubscriptionFormat.Yaml
+            : SubscriptionFormat.Links;
     }
 
     /// <summary>

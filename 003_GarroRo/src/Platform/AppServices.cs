@@ -144,7 +144,7 @@ public static class AppServices
         }
 
         var dataDirectory = Path.Combine(
-            Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
+            Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData, Environment.SpecialFolderOption.DoNotVerify),
             "GarroRo");
         // Secrets, settings and the device identity all live under the per-user local application
         // data folder.

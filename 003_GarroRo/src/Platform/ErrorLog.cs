@@ -16,7 +16,7 @@ internal static class ErrorLog
     {
         try
         {
-            var directory = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
+            var directory = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData, Environment.SpecialFolderOption.DoNotVerify),
                 "GarroRo",
                 "logs");
             Directory.CreateDirectory(directory);

@@ -9,11 +9,12 @@ public static class PlatformPaths
     /// One folder for every account on Windows (ProgramData), so the user-level app and an updater
     /// elevated under another account meet in the same place. Elsewhere the common folder
     /// (/usr/share) is not writable by users and nothing is elevated, so the user's local data
-    /// folder serves.
+    /// folder serves. DoNotVerify gives the path even before the folder exists, where the default
+    /// would give an empty string.
     /// </summary>
     public static string MachineData => Environment.GetFolderPath(OperatingSystem.IsWindows()
         ? Environment.SpecialFolder.CommonApplicationData
-        : Environment.SpecialFolder.LocalApplicationData);
+        : Environment.SpecialFolder.LocalApplicationData, Environment.SpecialFolderOption.DoNotVerify);
 
     /// <summary>
     /// Windows file names ignore case; other systems compare them exactly.
