@@ -1,0 +1,22 @@
+// Stand-in host for the outside servers GarroRo talks to, for development and tests only: real
+// in-memory state, no canned answers, never shipped. stubs/standins.sh builds it and runs it
+// inside the network namespace "garroro" on https://203.0.113.2 with a self-signed certificate
+// (passed in as Kestrel settings on the command line). Each group of endpoints lives in its own
+// folder and is mapped below:
+//   Cabinet/  the Bedolaga cabinet API under /api/cabinet/ (BEDOLAGA_API_BASE_URL=https://<host>/api/)
+//             with its Telegram sign-in and billing stand-ins, and the pages a browser opens from it.
+// Test-only endpoints (/test/...) are mapped only when the host's environment has
+// GARRORO_STANDIN_TEST_HOOKS=1; the start script never sets it.
+using GarroRo.StandIns.Cabinet;
+
+var builder = WebApplication.CreateBuilder(args);
+var app = builder.Build();
+
+var testHooks = Environment.GetEnvironmentVariable("GARRORO_STANDIN_TEST_HOOKS") == "1";
+var cabinet = new CabinetState(TimeProvider.System);
+
+app.MapCabinet("/api", cabinet, testHooks);
+// The subscription feed (/feed/{token}, cabinet.Subscription.FeedToken) and the release feed are
+// mapped here, each from its own folder.
+
+app.Run();
