@@ -14,12 +14,12 @@ namespace GarroRo.Engine;
 public sealed class ServiceLibLatencyProbe : ILatencyProbe
 {
     private ServiceLibEngineRuntime _runtime;
-    private System.Func<string, object> _profiles;
+    private System.Func<string, object?> _profiles;
     private GarroRo.Core.Services.ISettingsStore _settings;
 
     public ServiceLibLatencyProbe(
         ServiceLibEngineRuntime runtime,
-        System.Func<string, object> profiles,
+        System.Func<string, object?> profiles,
         GarroRo.Core.Services.ISettingsStore settings)
     {
         _runtime = runtime;

@@ -219,9 +219,9 @@ public static class AppServices
             return new EngineConnectionManager(
                 runtime,
                 sp.GetRequiredService<Func<string, object?>>(),
-                tunnelProbe: new HttpTunnelProbe(null, 2),
-                clock: sp.GetRequiredService<TimeProvider>(),
-                restrictionControl: sp.GetRequiredService<IKillSwitchControl>());
+                probe: new HttpTunnelProbe(null, 2),
+                time: sp.GetRequiredService<TimeProvider>(),
+                killSwitch: sp.GetRequiredService<IKillSwitchControl>());
         });
         // Callers of IConnectionManager get the same EngineConnectionManager instance, so
         // connection state is never split between two managers.
