@@ -1,5 +1,5 @@
 using System.Text;
-using GarroRo.Core.Services;
+using GarroRo.Core.Subscriptions;
 using GarroRo.Engine;
 using Xunit;
 
