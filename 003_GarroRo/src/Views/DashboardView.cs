@@ -10,7 +10,7 @@ using Avalonia.Markup.Xaml.MarkupExtensions;
 using Avalonia.Markup.Xaml.MarkupExtensions.CompiledBindings;
 using Avalonia.Media;
 using Avalonia.Media.Immutable;
-using CompiledAvaloniaXaml;
+using GarroRo.Views.CompiledXaml;
 using GarroRo.Controls;
 using GarroRo.Core.ViewModels;
 using Path = Avalonia.Controls.Shapes.Path;
