@@ -18,5 +18,7 @@ var cabinet = new CabinetState(TimeProvider.System);
 app.MapCabinet("/api", cabinet, testHooks);
 // The subscription feed (/feed/{token}, cabinet.Subscription.FeedToken) and the release feed are
 // mapped here, each from its own folder.
+GarroRo.StandIns.Feed.FeedEndpoints.MapFeed(app, cabinet);
+GarroRo.StandIns.Releases.ReleaseEndpoints.MapReleases(app, builder.Configuration, testHooks);
 
 app.Run();

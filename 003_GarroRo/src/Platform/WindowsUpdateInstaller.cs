@@ -9,10 +9,13 @@ using GarroRo.Core.Updates;
 
 public sealed class WindowsUpdateInstaller : IUpdateInstaller
 {
+    // The updater's own program file: GarroRo.Updater.exe on Windows, without an extension elsewhere.
+    private static readonly string UpdaterProgram = "GarroRo.Updater" + (OperatingSystem.IsWindows() ? ".exe" : "");
+
     public async System.Threading.Tasks.Task StartAsync(PreparedRelease next, PreparedRelease previous, CancellationToken ct)
     {
         var updater = Path.Combine(AppContext.BaseDirectory, "updater");
-        if (!File.Exists(Path.Combine(updater, "GarroRo.Updater.exe")))
+        if (!File.Exists(Path.Combine(updater, UpdaterProgram)))
             throw new IOException("Updater is not installed.");
         // Each update gets its own session folder so concurrent or leftover sessions do not
         // collide.
@@ -36,7 +39,7 @@ public sealed class WindowsUpdateInstaller : IUpdateInstaller
             previous.Release.Manifest.Version, next.Release.Manifest.Version, Guid.NewGuid().ToString("N"), serviceInstalled);
         var requestPath = Path.Combine(session, "request.json");
         UpdateJson.WriteAtomic(requestPath, request);
-        var exe = Path.Combine(helper, "GarroRo.Updater.exe");
+        var exe = Path.Combine(helper, UpdaterProgram);
         ct.ThrowIfCancellationRequested();
         var startInfo = new ProcessStartInfo(exe) { UseShellExecute = false, WorkingDirectory = helper };
         startInfo.ArgumentList.Add("--request"); startInfo.ArgumentList.Add(requestPath);

@@ -22,7 +22,7 @@ public sealed class UpdateTrust
     public string FeedUrl { get; }
     public bool IsConfigured => _keys.Count > 0;
 
-    private UpdateTrust(string feedUrl, IEnumerable<byte[]> keys)
+    internal UpdateTrust(string feedUrl, IEnumerable<byte[]> keys)
     {
         FeedUrl = feedUrl;
         _keys = keys.ToDictionary(key => Convert.ToHexStringLower(SHA256.HashData(key)),
