@@ -21,11 +21,12 @@ internal sealed class ServiceInstaller : GarroRo.Core.Privileged.IServiceInstall
         if (!File.Exists(ServiceExe)) return false;
         try
         {
-            // The runas verb requires shell execution; it triggers the elevation prompt.
+            // The runas verb requires shell execution; it triggers the elevation prompt (Windows
+            // only: elsewhere no verb is allowed).
             var startInfo = new ProcessStartInfo(ServiceExe, "install")
             {
                 UseShellExecute = true,
-                Verb = "runas",
+                Verb = OperatingSystem.IsWindows() ? "runas" : string.Empty,
                 WindowStyle = ProcessWindowStyle.Hidden,
             };
             using var process = Process.Start(startInfo);

@@ -1,5 +1,6 @@
 // Stand-ins for the VPN servers the feed's links point at: one TCP listener per protocol on this
-// host, each with the user's credential for it, made at start. They speak a plain protocol of the
+// host (vless 8441, vmess 8442, trojan 8443, shadowsocks 8444), each with the user's credential for
+// it, made at start. They speak a plain protocol of the
 // stand-ins' own, not the real one (stubs/XrayStandIn speaks the other end; transport and TLS
 // settings of a link are not emulated):
 //   client: one line "<protocol> <credential> <host>:<port>\n" (protocol as Xray names it; the
