@@ -5,6 +5,10 @@
 // folder and is mapped below:
 //   Cabinet/  the Bedolaga cabinet API under /api/cabinet/ (BEDOLAGA_API_BASE_URL=https://<host>/api/)
 //             with its Telegram sign-in and billing stand-ins, and the pages a browser opens from it.
+//   Feed/     the subscription panel feed under /feed/<token> with share links to the stand-in VPN
+//             endpoints it listens on, and the tunnel probe's page /generate_204.
+//   Releases/ the release feed under /p/ (feed/latest.json, releases/<v>/...), signed with
+//             stubs/update-test-key.pem.
 // Test-only endpoints (/test/...) are mapped only when the host's environment has
 // GARRORO_STANDIN_TEST_HOOKS=1; the start script never sets it.
 using GarroRo.StandIns.Cabinet;
