@@ -66,11 +66,7 @@ internal static class ServiceLibOutbound
         var outbound = new JsonObject
         {
             ["tag"] = "proxy",
-            ["protocol"] = item.ConfigType switch
-            {
-                EConfigType.Shadowsocks => "shadowsocks",
-                _ => item.ConfigType.ToString().ToLowerInvariant(),
-            },
+            ["protocol"] = item.ConfigType.ToString().ToLowerInvariant(),
             ["settings"] = settings,
         };
         // Transport and security belong to the stream protocols; Shadowsocks, SOCKS and WireGuard

@@ -3,7 +3,7 @@ using System.Text.Json.Serialization;
 namespace GarroRo.Core.Bedolaga;
 
 /// <summary>
-/// ExpiresIn is a plain integer from the JSON field "expiresIn". Its unit is not shown.
+/// ExpiresIn is a plain integer from the JSON field "expiresIn", in seconds.
 /// </summary>
 public sealed record DeepLinkTokenDto(
     [property: JsonPropertyName("token")] string Token,

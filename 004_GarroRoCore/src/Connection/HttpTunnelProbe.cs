@@ -35,7 +35,7 @@ public sealed class HttpTunnelProbe(Uri? target, int attempts, HttpMethod? metho
                 using var request = new HttpRequestMessage(method ?? HttpMethod.Get, _target);
                 using var response = await client.SendAsync(request, HttpCompletionOption.ResponseHeadersRead, cancellationToken);
                 if (response.IsSuccessStatusCode)
-                    return (int)Stopwatch.GetElapsedTime(started).TotalMilliseconds;
+                    return (int)Math.Ceiling(Stopwatch.GetElapsedTime(started).TotalMilliseconds);
             }
             catch (Exception ex) when (ex is HttpRequestException
                 || ex is TaskCanceledException && !cancellationToken.IsCancellationRequested)
