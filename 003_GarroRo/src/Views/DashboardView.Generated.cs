@@ -7,9 +7,9 @@ using Avalonia.Markup.Xaml.XamlIl.Runtime;
 using GarroRo.Core.ViewModels;
 using GarroRo.Views.CompiledXaml;
 
-// What Avalonia's XAML compiler would have emitted beside the server row in DashboardView.cs. The
-// compiler emits its own CompiledAvaloniaXaml namespace into the assembly, so these stand in under
-// another name.
+// The build context and the bound properties that the server row template in DashboardView.cs
+// builds its items with: XamlClosure_7.CreateContext gives each row a context that tracks the
+// elements being built, and XamlIlHelpers gives the row's compiled bindings their properties.
 
 namespace GarroRo.Views
 {
@@ -56,7 +56,8 @@ namespace GarroRo.Views.CompiledXaml
     }
 
     /// <summary>
-    /// The properties the server row binds, named as the decompiled row calls them.
+    /// The properties the server row in DashboardView.cs binds, each read from its server item or
+    /// from the dashboard: selection and its command, country, city, protocol, latency and signal.
     /// </summary>
     internal static class XamlIlHelpers
     {
