@@ -47,12 +47,14 @@ internal static class ServiceLibOutbound
                 settings = new JsonObject { ["servers"] = new JsonArray(server) };
                 break;
             case EConfigType.WireGuard:
+                // The link parser drops an IPv6 host's brackets; the endpoint needs them before its port.
+                var host = item.Address?.Contains(':') == true ? $"[{item.Address}]" : item.Address;
                 settings = new JsonObject
                 {
                     ["secretKey"] = item.PrivateKey,
                     ["address"] = List(item.LocalAddress),
                     ["peers"] = new JsonArray(new JsonObject
-                        { ["publicKey"] = item.PublicKey, ["endpoint"] = $"{item.Address}:{item.Port}" }),
+                        { ["publicKey"] = item.PublicKey, ["endpoint"] = $"{host}:{item.Port}" }),
                 };
                 if (item.Reserved is { Length: > 0 } reserved)
                     settings["reserved"] = new JsonArray([.. reserved.Split(',').Select(b => (JsonNode?)int.Parse(b.Trim()))]);

@@ -5,7 +5,7 @@ using Xunit;
 
 namespace GarroRo.Tests.Connection;
 
-/// <summary>TUN, the kill switch, RU-direct and recovery, through the real engine runtime.</summary>
+/// <summary>TUN, the kill switch, RU-direct, a WireGuard outbound and recovery, through the real engine runtime.</summary>
 public class EngineModesTests
 {
     private const string Frankfurt = "vless://0b1c1b5e-5d4f-4a55-9e3c-2b8a1f0e6d21@de.example.net:443?security=tls&type=tcp#Frankfurt";
@@ -82,6 +82,16 @@ public class EngineModesTests
         Assert.Contains("geoip:ru", rig.CoreConfig);
         Assert.Equal([ConnectionState.Connecting, ConnectionState.Connected], rig.States.Select(s => s.State));
         Assert.True(await rig.Runtime.IsAliveAsync(Ct));
+    }
+
+    [Fact]
+    public async Task WireGuardOverIpv6ConnectsWithTheEndpointBracketed()
+    {
+        await using var rig = new EngineRig(new AppSettings());
+        await rig.Connection.ConnectAsync(rig.Server("wireguard://key@[2001:db8::1]:51820?publickey=pk&address=10.0.0.2%2F32#Warsaw"), Ct);
+
+        Assert.Equal(ConnectionState.Connected, rig.Connection.Current.State);
+        Assert.Contains("\"endpoint\":\"[2001:db8::1]:51820\"", rig.CoreConfig);
     }
 
     [Fact]
