@@ -20,9 +20,9 @@ public static partial class CabinetEndpoints
                 return Json(new { state.User.BalanceKopeks, BalanceRubles = state.User.BalanceKopeks / 100.0 });
         });
 
-        cabinet.MapGet("/balance/transactions", (int? page, int? perPage, HttpRequest request) =>
+        cabinet.MapGet("/balance/transactions", (int? page, HttpRequest request) =>
         {
-            // per_page arrives snake_case and does not bind to perPage by name.
+            // per_page arrives snake_case, so it is read from the query.
             var size = Math.Clamp(int.TryParse(request.Query["per_page"], out var p) ? p : 20, 1, 100);
             var number = Math.Max(1, page ?? 1);
             lock (state.Sync)
@@ -226,7 +226,7 @@ public static partial class CabinetEndpoints
 
     private static string PaymentUrl(CabinetPayment payment, HttpRequest request) => $"{Origin(request)}/pay/{payment.Identifier}";
 
-    private static IResult Page(string title, string text)
+    internal static IResult Page(string title, string text)
         => Results.Content(
             $"<!doctype html><html lang=\"ru\"><meta charset=\"utf-8\"><title>{WebUtility.HtmlEncode(title)}</title>"
             + $"<h1>{WebUtility.HtmlEncode(title)}</h1><p>{WebUtility.HtmlEncode(text)}</p></html>",

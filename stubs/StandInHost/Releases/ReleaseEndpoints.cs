@@ -8,7 +8,7 @@
 // (https://203.0.113.2/p, so the feed is the feedUrl of stubs/update-test-trust.json),
 // Releases:AppVersion (the app's version) and Releases:KeyFile (stubs/update-test-key.pem).
 // Without them nothing is mapped, and the app's check fails.
-using System.Net;
+using GarroRo.StandIns.Cabinet;
 
 namespace GarroRo.StandIns.Releases;
 
@@ -33,11 +33,8 @@ public static class ReleaseEndpoints
             => feed.Package(version) is { } package ? Results.Bytes(package, "application/octet-stream") : Results.NotFound());
         app.MapGet(path + "/releases/{version}/notes", (string version) => feed.Manifest(version) is null
             ? Results.NotFound()
-            : Results.Content(
-                $"<!doctype html><html lang=\"ru\"><meta charset=\"utf-8\"><title>GarroRo {WebUtility.HtmlEncode(version)}</title>"
-                + $"<h1>GarroRo {WebUtility.HtmlEncode(version)}</h1><p>Выпуск стенда обновлений: установщик из"
-                + " сгенерированных байтов, манифест подписан тестовым ключом.</p></html>",
-                "text/html; charset=utf-8"));
+            : CabinetEndpoints.Page($"GarroRo {version}",
+                "Выпуск стенда обновлений: установщик из сгенерированных байтов, манифест подписан тестовым ключом."));
         if (testHooks)
             app.MapPost("/test/releases/tamper/{part}", (string part)
                 => feed.Tamper(part) ? Results.NoContent() : Results.NotFound());
