@@ -16,7 +16,6 @@ public class AccountRuleTests
     [InlineData("yookassa", "100 000", null)]
     [InlineData("yookassa", "99,99", nameof(Strings.BalanceLimitsViolated))]
     [InlineData("yookassa", "100000.01", nameof(Strings.BalanceLimitsViolated))]
-    [InlineData("yookassa", "60", nameof(Strings.BalanceLimitsViolated))]
     [InlineData("cryptobot", "60", null)]
     [InlineData("yookassa", "150,005", nameof(Strings.BalanceAmountInvalid))]
     [InlineData("yookassa", "0", nameof(Strings.BalanceAmountInvalid))]

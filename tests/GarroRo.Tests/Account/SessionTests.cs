@@ -18,11 +18,11 @@ public class SessionTests
     {
         await using var cabinet = await StartAsync();
         var secrets = cabinet.Get<ISecretStore>();
-        var saved = await secrets.ReadAsync(RefreshTokenKey, Ct);
+        var saved = await secrets.ReadAsync(SessionService.RefreshTokenKey, Ct);
 
         Assert.Equal(SessionState.Authenticated, (await cabinet.Get<ISessionService>().GetSessionAsync(Ct)).State);
         // The cabinet rotates the refresh token; the new one is what the next start finds.
-        var rotated = await secrets.ReadAsync(RefreshTokenKey, Ct);
+        var rotated = await secrets.ReadAsync(SessionService.RefreshTokenKey, Ct);
         Assert.NotEqual(saved, rotated);
 
         // Restart, connected.
@@ -35,7 +35,7 @@ public class SessionTests
         await home.SignOutCommand.ExecuteAsync(null);
         Assert.Equal(SessionState.Authenticated, tunnel.SessionWhenDisconnected);
         Assert.False(home.Profile.IsSignedIn);
-        Assert.Null(await secrets.ReadAsync(RefreshTokenKey, Ct));
+        Assert.Null(await secrets.ReadAsync(SessionService.RefreshTokenKey, Ct));
         lock (cabinet.State.Sync)
             Assert.Empty(cabinet.State.Sessions);
         Assert.Equal(SessionState.Unauthorized,
@@ -58,7 +58,7 @@ public class SessionTests
         var session = await cabinet.Get<ISessionService>().GetSessionAsync(Ct);
 
         Assert.Equal((state, Strings.ResourceManager.GetString(words)), (session.State, session.Error));
-        Assert.Equal(tokenKept, await cabinet.Get<ISecretStore>().ReadAsync(RefreshTokenKey, Ct) is not null);
+        Assert.Equal(tokenKept, await cabinet.Get<ISecretStore>().ReadAsync(SessionService.RefreshTokenKey, Ct) is not null);
     }
 
     /// <summary>clock: the client sees the access token run out; cabinet: only the cabinet does.</summary>
@@ -84,7 +84,7 @@ public class SessionTests
             await balance.CreateTopUpAsync(card, null, 10000, Ct);
 
         Assert.Equal(refreshes + 1, cabinet.Count("POST /api/cabinet/auth/refresh"));
-        var saved = await cabinet.Get<ISecretStore>().ReadAsync(RefreshTokenKey, Ct);
+        var saved = await cabinet.Get<ISecretStore>().ReadAsync(SessionService.RefreshTokenKey, Ct);
         lock (cabinet.State.Sync)
         {
             Assert.Equal(cabinet.State.Sessions.Single().RefreshToken, saved);
@@ -106,7 +106,7 @@ public class SessionTests
         Assert.Equal(HttpStatusCode.Unauthorized, refused.StatusCode);
         var session = cabinet.Get<ISessionService>().Current;
         Assert.Equal((SessionState.Expired, Strings.SessionExpired), (session.State, session.Error));
-        Assert.Null(await cabinet.Get<ISecretStore>().ReadAsync(RefreshTokenKey, Ct));
+        Assert.Null(await cabinet.Get<ISecretStore>().ReadAsync(SessionService.RefreshTokenKey, Ct));
     }
 
     /// <summary>A connected tunnel that notes whether the session was still up when it was taken down.</summary>

@@ -38,7 +38,7 @@ public class SignInTests
         Assert.Equal((cabinet.State.User.FirstName, cabinet.State.User.TelegramId), (home.Profile.DisplayName, home.Profile.TelegramId));
         // The stand-in approves on the second poll, so the cancelled link was never polled.
         Assert.Equal(2, cabinet.Count(Poll));
-        var saved = await cabinet.Get<ISecretStore>().ReadAsync(RefreshTokenKey, Ct);
+        var saved = await cabinet.Get<ISecretStore>().ReadAsync(SessionService.RefreshTokenKey, Ct);
         lock (cabinet.State.Sync)
             Assert.Equal(Assert.Single(cabinet.State.Sessions).RefreshToken, saved);
     }

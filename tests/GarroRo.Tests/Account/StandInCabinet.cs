@@ -1,12 +1,11 @@
 using System.Diagnostics;
 using System.Net;
 using GarroRo.Core.Bedolaga;
-using GarroRo.Core.Domain;
 using GarroRo.Core.Services;
 using GarroRo.Core.ViewModels;
 using GarroRo.StandIns.Cabinet;
+using GarroRo.Tests.Connection;
 using Microsoft.AspNetCore.Builder;
-using Microsoft.AspNetCore.Hosting;
 using Microsoft.AspNetCore.TestHost;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging;
@@ -42,7 +41,9 @@ public sealed class StandInCabinet : IAsyncDisposable
     /// <summary>Every request as "METHOD /path" with the wall-clock time it was sent.</summary>
     public List<(string Call, TimeSpan At)> Calls { get; } = [];
 
-    public List<Uri> Opened { get; } = [];
+    public List<Uri> Opened => _launcher.Opened;
+
+    private readonly RecordingLauncher _launcher = new();
 
     private StandInCabinet()
     {
@@ -67,13 +68,10 @@ public sealed class StandInCabinet : IAsyncDisposable
             string refresh;
             lock (cabinet.State.Sync)
                 refresh = cabinet.State.OpenSession().RefreshToken;
-            await cabinet.App.GetRequiredService<ISecretStore>().SaveAsync(RefreshTokenKey, refresh, default);
+            await cabinet.App.GetRequiredService<ISecretStore>().SaveAsync(SessionService.RefreshTokenKey, refresh, default);
         }
         return cabinet;
     }
-
-    /// <summary>SessionService.RefreshTokenKey (internal).</summary>
-    public const string RefreshTokenKey = "bedolaga.refresh_token";
 
     /// <summary>The account part of AppServices.RegisterCabinet, over the same data folder each time.</summary>
     public ServiceProvider Start()
@@ -102,9 +100,10 @@ public sealed class StandInCabinet : IAsyncDisposable
 
         // The pages' own surroundings: a browser that records what it was asked to open, a UI
         // thread that runs posted work at once, and no tunnel.
-        services.AddSingleton<IExternalLauncher>(new Launcher(Opened));
-        services.AddSingleton<IUiDispatcher>(new Inline());
-        services.AddSingleton<IClipboardService>(new Inline());
+        var desktop = new NoDesktop();
+        services.AddSingleton<IExternalLauncher>(_launcher);
+        services.AddSingleton<IUiDispatcher>(desktop);
+        services.AddSingleton<IClipboardService>(desktop);
         services.AddSingleton<INavigationService, NavigationService>();
         services.AddSingleton<IConnectionManager, UnavailableConnectionManager>();
         services.AddSingleton<IServerCatalog, EmptyServerCatalog>();
@@ -184,21 +183,5 @@ public sealed class StandInCabinet : IAsyncDisposable
             var response = await base.SendAsync(request, cancellationToken);
             return cabinet.After?.Invoke(request, response) ?? response;
         }
-    }
-
-    private sealed class Launcher(List<Uri> opened) : IExternalLauncher
-    {
-        public Task<bool> OpenAsync(Uri uri)
-        {
-            lock (opened)
-                opened.Add(uri);
-            return Task.FromResult(true);
-        }
-    }
-
-    private sealed class Inline : IUiDispatcher, IClipboardService
-    {
-        public void Post(Action action) => action();
-        public Task SetTextAsync(string text) => Task.CompletedTask;
     }
 }

@@ -209,6 +209,19 @@ internal sealed class NoDesktop : IAboutDocuments, IExternalLauncher, IClipboard
     public void Post(Action action) => action();
 }
 
+/// <summary>A browser that records what it was asked to open.</summary>
+internal sealed class RecordingLauncher : IExternalLauncher
+{
+    public List<Uri> Opened { get; } = [];
+
+    public Task<bool> OpenAsync(Uri uri)
+    {
+        lock (Opened)
+            Opened.Add(uri);
+        return Task.FromResult(true);
+    }
+}
+
 internal static class Net
 {
     public static int FreePort()

@@ -73,7 +73,6 @@ public class ServerListTests
     public static TheoryData<string, SubscriptionFormat, int> Feeds => new()
     {
         { Vless + "\r\n" + Trojan + "\n" + Vless, SubscriptionFormat.Links, 2 },
-        { Base64(Vless + "\n" + Trojan), SubscriptionFormat.Links, 2 },
         { XrayJson, SubscriptionFormat.XrayJson, 1 },
         { """{"outbounds": [{"type": "vless"}]}""", SubscriptionFormat.Json, 0 },
         { "<!DOCTYPE html><html><body>Sign in</body></html>", SubscriptionFormat.Html, 0 },

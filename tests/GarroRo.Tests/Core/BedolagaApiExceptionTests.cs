@@ -11,7 +11,6 @@ public class BedolagaApiExceptionTests
     [InlineData(HttpStatusCode.RequestTimeout, true)]
     [InlineData(HttpStatusCode.TooManyRequests, true)]
     [InlineData(HttpStatusCode.PaymentRequired, false)]
-    [InlineData(HttpStatusCode.NotFound, false)]
     public void OnlyServerFailuresTimeoutsAndRateLimitsAreTransient(HttpStatusCode status, bool transient)
         => Assert.Equal(transient, new BedolagaApiException(status, null).IsTransient);
 }

@@ -5,6 +5,7 @@ using GarroRo.Core.Services;
 using GarroRo.Core.Updates;
 using GarroRo.Core.ViewModels;
 using GarroRo.StandIns.Releases;
+using GarroRo.Tests.Connection;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.TestHost;
 using Microsoft.Extensions.Logging;
@@ -64,7 +65,7 @@ internal sealed class ReleaseStandIn : IAsyncDisposable
         var service = new AppUpdateService(trust, new UpdateTransport(http, trust), installer,
             currentVersion, root, time ?? TimeProvider.System);
         var launcher = new RecordingLauncher();
-        return new(service, new UpdatesViewModel(service, new InlineDispatcher(), launcher, new InMemorySettingsStore()),
+        return new(service, new UpdatesViewModel(service, new NoDesktop(), launcher, new InMemorySettingsStore()),
             trust, root, network, http, installer, launcher);
     }
 
@@ -114,21 +115,5 @@ internal sealed class ReleaseStandIn : IAsyncDisposable
             Calls.Enqueue((next, previous));
             return Task.CompletedTask;
         }
-    }
-
-    public sealed class RecordingLauncher : IExternalLauncher
-    {
-        public ConcurrentQueue<Uri> Opened { get; } = new();
-
-        public Task<bool> OpenAsync(Uri uri)
-        {
-            Opened.Enqueue(uri);
-            return Task.FromResult(true);
-        }
-    }
-
-    public sealed class InlineDispatcher : IUiDispatcher
-    {
-        public void Post(Action action) => action();
     }
 }

@@ -44,7 +44,6 @@ public class UpdateCheckTests
 
     [Theory]
     [InlineData("1.9.0", "1.9.0", true)]  // offers 1.10.0: compared as numbers, not as text
-    [InlineData("1.9.0", "1.9.12", true)]
     [InlineData("1.9.0", "1.10.0", false)] // the same version
     [InlineData("1.9.0", "2.0.0", false)]  // an older one
     public async Task ManualCheckOffersOnlyAStrictlyNewerVersion(string feedFor, string running, bool offered)

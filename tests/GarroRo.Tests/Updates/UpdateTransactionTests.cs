@@ -3,6 +3,7 @@ using GarroRo.Core.Localization;
 using GarroRo.Core.Services;
 using GarroRo.Core.Updates;
 using GarroRo.Core.ViewModels;
+using GarroRo.Tests.Connection;
 using Xunit;
 
 namespace GarroRo.Tests.Updates;
@@ -68,7 +69,7 @@ public class UpdateTransactionTests
         var trust = UpdateTrust.LoadEmbedded();
         var updates = new UpdatesViewModel(new AppUpdateService(trust, new UpdateTransport(new HttpClient(), trust),
                 new ReleaseStandIn.RecordingInstaller(), "1.0.0", Path.GetTempPath(), TimeProvider.System),
-            new ReleaseStandIn.InlineDispatcher(), new ReleaseStandIn.RecordingLauncher(), new InMemorySettingsStore());
+            new NoDesktop(), new RecordingLauncher(), new InMemorySettingsStore());
         updates.ShowResult(result);
         Assert.True(updates.BannerVisible);
         return updates.ResultText;
