@@ -91,9 +91,9 @@ internal sealed class WindowsUpdateExecution : IUpdateExecution, IDisposable
         if (previous)
         {
             // Before rolling back, the new version's inventory is captured so its extra files can
-            // be removed; an unreadable inventory means nothing is removed.
+            // be removed; an unreadable or invalid inventory means nothing is removed.
             try { _newFiles = ReadPayloadFiles(); }
-            catch (Exception ex) when (ex is IOException or System.Text.Json.JsonException)
+            catch (Exception ex) when (ex is IOException or System.Text.Json.JsonException or InvalidDataException)
             { _newFiles = []; }
             await File.WriteAllTextAsync(Path.Combine(UpdatePaths.Root, "failed-version.txt"), _request.NextVersion, ct);
         }
