@@ -108,12 +108,13 @@ public partial class DashboardView : UserControl
             detailsPanel.VerticalAlignment = VerticalAlignment.Center;
             detailsPanel.Spacing = 1.0;
 
-            StackPanel titlePanel = new StackPanel();
+            // The name docks left and the secondary text fills what is left, so a long secondary
+            // text is measured against that width and trims with an ellipsis.
+            DockPanel titlePanel = new DockPanel();
             titlePanel.BeginInit();
             detailsPanel.Children.Add(titlePanel);
             context.PushParent(titlePanel);
-            titlePanel.Orientation = Orientation.Horizontal;
-            titlePanel.Spacing = 14.0;
+            titlePanel.HorizontalSpacing = 14.0;
 
             TextBlock nameText = new TextBlock();
             nameText.BeginInit();
