@@ -89,12 +89,19 @@ public sealed partial class SessionService(
 
         var uri = new Uri($"https://t.me/{link.BotUsername}?start=webauth_{link.Token}");
         var cts = new CancellationTokenSource();
+        CancellationTokenSource? earlier;
 
         lock (_sync)
         {
+            // An attempt begun alongside this one may have stored its source since the cancel
+            // above; it is superseded too.
+            earlier = _loginCts;
             _loginCts = cts;
             PendingLoginUri = uri;
         }
+
+        earlier?.Cancel();
+        earlier?.Dispose();
 
         Publish(new SessionSnapshot(SessionState.AuthorizationPending, null, null));
         // Fire-and-forget: the poll reports only through Publish, and its own catch blocks keep
@@ -111,17 +118,27 @@ public sealed partial class SessionService(
         CancelLoginCore(publish: false);
 
         string? refresh;
-        lock (_sync)
+        // Under the gate, so a restore or refresh in flight finishes first and cannot put the
+        // tokens back afterwards.
+        await _gate.WaitAsync(cancellationToken).ConfigureAwait(false);
+        try
         {
-            refresh = _refreshToken;
-            // Tokens are cleared before any await so a concurrent GetAccessTokenAsync cannot hand
-            // out the old access token.
-            ClearTokens();
-        }
+            lock (_sync)
+            {
+                refresh = _refreshToken;
+                // Tokens are cleared before the secret is deleted so a concurrent
+                // GetAccessTokenAsync cannot hand out the old access token.
+                ClearTokens();
+            }
 
-        await _secrets.DeleteAsync(RefreshTokenKey, cancellationToken).ConfigureAwait(false);
-        // Marked restored so a later call does not re-read the just-deleted secret store.
-        _restored = true;
+            await _secrets.DeleteAsync(RefreshTokenKey, cancellationToken).ConfigureAwait(false);
+            // Marked restored so a later call does not re-read the just-deleted secret store.
+            _restored = true;
+        }
+        finally
+        {
+            _gate.Release();
+        }
         Publish(SessionSnapshot.Unauthorized);
 
         // The server logout runs after local state is gone; its failure cannot leave the user

@@ -11,11 +11,11 @@ public sealed class UnavailableServerSelectionService : IServerSelectionService
         => throw new NotSupportedException("CYMETOR AUTO needs the VPN engine.");
 
     /// <summary>
-    /// Returns an empty ranking rather than the input list, so callers get no order from it.
+    /// Returns the input list in its given order; without the engine there is nothing to rank by.
     /// </summary>
     public Task<IReadOnlyList<VpnServer>> RankAsync(IReadOnlyList<VpnServer> servers,
         CancellationToken cancellationToken)
-        => Task.FromResult<IReadOnlyList<VpnServer>>(Array.Empty<VpnServer>());
+        => Task.FromResult(servers);
 
     public void ReportFailure(VpnServer server)
     {

@@ -141,7 +141,7 @@ public sealed class AppUpdateService : IAppUpdateService
             return File.Exists(Path.Combine(_cache, "failed-version.txt"))
                 ? File.ReadAllText(Path.Combine(_cache, "failed-version.txt")).Trim() : null;
         }
-        catch (IOException) { return null; }
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException) { return null; }
     }
     /// <summary>
     /// Only these types become a Failed state; any other exception propagates to the caller.

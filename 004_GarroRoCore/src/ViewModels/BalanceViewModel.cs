@@ -104,16 +104,16 @@ public sealed partial class BalanceViewModel : PageViewModel
             return;
         }
 
-        // The session is checked before every load, so signing out elsewhere shows the signed-out
-        // message on the next refresh.
-        if ((await _session.GetSessionAsync(cancellationToken)).State != SessionState.Authenticated)
-        {
-            SetMessage(Strings.BalanceSignedOut);
-            return;
-        }
-
         try
         {
+            // The session is checked before every load, so signing out elsewhere shows the
+            // signed-out message on the next refresh; a failed lookup is a load error.
+            if ((await _session.GetSessionAsync(cancellationToken)).State != SessionState.Authenticated)
+            {
+                SetMessage(Strings.BalanceSignedOut);
+                return;
+            }
+
             var balanceKopeks = await _balance.GetBalanceKopeksAsync(cancellationToken);
             BalanceText = DisplayFormat.Rubles(balanceKopeks);
 
@@ -175,6 +175,8 @@ public sealed partial class BalanceViewModel : PageViewModel
     [RelayCommand]
     private void SelectOption(PaymentOptionItem? item)
     {
+        // Another method or option drops a pending confirmation, as editing the amount does.
+        IsConfirming = false;
         foreach (var candidate in Options)
             candidate.IsSelected = ReferenceEquals(candidate, item);
         SelectedOption = item;
@@ -377,10 +379,11 @@ public sealed partial class BalanceViewModel : PageViewModel
         // Spaces are stripped so group separators pass, and a period becomes the ru-RU decimal
         // comma, so "150.50" and "150,50" both parse as 150.50 rubles.
         var text = AmountText.Replace(" ", string.Empty).Replace('.', ',');
-        // Zero, negative values and amounts with more than two decimal places (such as 10,005) are
-        // rejected rather than rounded, so the kopek amount sent is exactly what was typed.
+        // Zero, negative values, amounts past a whole number of kopeks in a long and amounts with
+        // more than two decimal places (such as 10,005) are rejected rather than rounded, so the
+        // kopek amount sent is exactly what was typed.
         if (!decimal.TryParse(text, NumberStyles.Number, CultureInfo.GetCultureInfo("ru-RU"), out var rubles)
-            || rubles <= 0 || decimal.Round(rubles, 2) != rubles)
+            || rubles <= 0 || rubles > long.MaxValue / 100m || decimal.Round(rubles, 2) != rubles)
             return null;
         // Only called once the text has parsed with at most two decimals, so multiplying by 100 is
         // exact, e.g. "1 234,5" becomes 123450 kopeks.
@@ -402,7 +405,7 @@ public sealed partial class BalanceViewModel : PageViewModel
                 : kopeks < SelectedMethod.Method.MinKopeks || kopeks > SelectedMethod.Method.MaxKopeks
                     ? Strings.BalanceLimitsViolated
                     : null
-            : string.IsNullOrWhiteSpace(AmountText) ? null : Strings.BalanceAmountInvalid;
+            : string.IsNullOrWhiteSpace(AmountText) || kopeks is not null ? null : Strings.BalanceAmountInvalid;
         // Raised here as well because AmountError changes without a property attribute tied to the
         // command.
         CreateInvoiceCommand.NotifyCanExecuteChanged();

@@ -437,7 +437,8 @@ public sealed partial class DashboardViewModel : PageViewModel, IDisposable
             if (!LoadCommand.IsRunning) LoadCommand.ExecuteAsync(null);
         });
 
-    partial void OnSearchTextChanged(string value) => ApplyFilter();
+    // A catalog error stays shown while typing; there is no list to filter until a load succeeds.
+    partial void OnSearchTextChanged(string value) { if (ServersState != ListState.Error) ApplyFilter(); }
 
     partial void OnSelectedServerChanged(ServerItemViewModel? value)
     {
@@ -539,11 +540,14 @@ public sealed partial class DashboardViewModel : PageViewModel, IDisposable
             // The list highlight follows each attempt, so a failed run leaves the last server
             // tried selected, not the one picked before.
             SelectedServer = _allServers.FirstOrDefault(s => s.Server.Id == server.Id) ?? SelectedServer;
-            await _connection.ConnectAsync(server, cancellationToken);
+            // An attempt that throws is shown and counted as failed like any other, so the next
+            // server is still tried.
+            try { await _connection.ConnectAsync(server, cancellationToken); }
+            catch (Exception ex) when (ex is not OperationCanceledException) { ConnectionError = ex.Message; }
 
-            // ConnectAsync returning without throwing does not mean connected; only the engine's
-            // current state counts, and anything else is reported as a failure to the ranking
-            // before the next server is tried.
+            // ConnectAsync returning does not mean connected; only the engine's current state
+            // counts, and anything else is reported as a failure to the ranking before the next
+            // server is tried.
             if (_connection.Current.State == ConnectionState.Connected) return;
 
             _selection.ReportFailure(server);
@@ -817,7 +821,8 @@ public sealed partial class DashboardViewModel : PageViewModel, IDisposable
         }
         catch (Exception)
         {
-            _dispatcher.Post(() => IsMeasuringLatency = false);
+            // Only the latest cycle clears the flag; a superseded one leaves it to its successor.
+            _dispatcher.Post(() => { if (_latencyCts?.Token == cancellationToken) IsMeasuringLatency = false; });
             return;
         }
 
@@ -829,9 +834,8 @@ public sealed partial class DashboardViewModel : PageViewModel, IDisposable
                 item.LatencyMs = results.TryGetValue(item.Server.Id, out var r) && r is > 0 ? r : null;
             }
 
-            // An older cycle that finishes after a newer one started also clears the flag while
-            // the newer one is still running.
-            IsMeasuringLatency = false;
+            // An older cycle that finishes after a newer one started leaves the flag to the newer one.
+            if (_latencyCts?.Token == cancellationToken) IsMeasuringLatency = false;
         });
     }
 

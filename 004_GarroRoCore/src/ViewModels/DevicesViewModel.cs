@@ -154,14 +154,6 @@ public sealed partial class DevicesViewModel : PageViewModel, IDisposable
             return;
         }
 
-        // With no authenticated session there is no device list to show.
-        var session = await _session.GetSessionAsync(cancellationToken);
-        if (session.State != SessionState.Authenticated)
-        {
-            SetEmpty(Strings.DevicesSignedOut);
-            return;
-        }
-
         // Never blank a usable list; refresh it in place while the request runs.
         if (Devices.Count == 0)
         {
@@ -172,6 +164,15 @@ public sealed partial class DevicesViewModel : PageViewModel, IDisposable
         DeviceList list;
         try
         {
+            // With no authenticated session there is no device list to show; a failed lookup is
+            // a load error like any other.
+            var session = await _session.GetSessionAsync(cancellationToken);
+            if (session.State != SessionState.Authenticated)
+            {
+                SetEmpty(Strings.DevicesSignedOut);
+                return;
+            }
+
             list = await _devices.GetDevicesAsync(cancellationToken);
         }
         catch (BedolagaApiException e) when (e.StatusCode == System.Net.HttpStatusCode.NotFound)
@@ -292,6 +293,10 @@ public sealed partial class DevicesViewModel : PageViewModel, IDisposable
             ShowStatus(DisplayFormat.Format(Strings.DevicesQuoteError, Detail(ex)), true);
             return;
         }
+
+        // A slot count changed during the check replaced the quote; Buy is pressed again for the
+        // new one, so the confirmation always describes the purchase that Confirm makes.
+        if (!Equals(quote, Quote)) return;
 
         // Prices and balances are whole kopeks, for example 15000 is 150 rubles.
         if (balance < quote.TotalPriceKopeks)
@@ -465,6 +470,8 @@ public sealed partial class DevicesViewModel : PageViewModel, IDisposable
     private void SetEmpty(string message)
     {
         Devices.Clear();
+        // A quote still in flight must not set Quote again on the emptied page.
+        _quoteCts?.Cancel();
         Quote = null;
         UsageText = DisplayFormat.Missing;
         State = ListState.Empty;

@@ -78,15 +78,16 @@ public sealed partial class StoreViewModel : PageViewModel
             SetMessage(Strings.CabinetNotConfigured);
             return;
         }
-        if ((await _session.GetSessionAsync(cancellationToken)).State != SessionState.Authenticated)
-        {
-            SetMessage(Strings.StoreSignedOut);
-            return;
-        }
-
         StoreCatalog catalog;
         try
         {
+            // A failed session lookup is shown as a load error too, not left on the loading text.
+            if ((await _session.GetSessionAsync(cancellationToken)).State != SessionState.Authenticated)
+            {
+                SetMessage(Strings.StoreSignedOut);
+                return;
+            }
+
             catalog = await _store.GetCatalogAsync(cancellationToken);
         }
         catch (Exception ex) when (ex is not OperationCanceledException)

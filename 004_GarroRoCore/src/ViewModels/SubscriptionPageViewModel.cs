@@ -111,15 +111,16 @@ public sealed partial class SubscriptionPageViewModel(
             return;
         }
 
-        var session = await _session.GetSessionAsync(cancellationToken);
-        if (session.State != SessionState.Authenticated)
-        {
-            SetMessage(Strings.SubscriptionSignedOut);
-            return;
-        }
-
         try
         {
+            // A failed session lookup is a load error like a failed card fetch.
+            var session = await _session.GetSessionAsync(cancellationToken);
+            if (session.State != SessionState.Authenticated)
+            {
+                SetMessage(Strings.SubscriptionSignedOut);
+                return;
+            }
+
             var card = Card;
             // Reading Card into a local before the await keeps the same card instance whether or
             // not the fetch succeeds.

@@ -138,11 +138,12 @@ public sealed partial class UpdatesViewModel : ObservableObject, IDisposable
         try
         {
             // First check waits 45 seconds after start, then repeats every 24 hours; the setting
-            // is read each time so turning it off stops later checks.
+            // is read each time so turning it off stops later checks. The check runs as the panel's
+            // operation, so Cancel reaches it.
             await Task.Delay(TimeSpan.FromSeconds(45), ct);
             while (!ct.IsCancellationRequested)
             {
-                if (Automatic && IsEnabled) await _updates.CheckAsync(ct);
+                if (Automatic && IsEnabled) await RunAsync(_updates.CheckAsync);
                 await Task.Delay(TimeSpan.FromHours(24), ct);
             }
         }
