@@ -3,6 +3,7 @@ using GarroRo.Core.Domain;
 using GarroRo.Core.Localization;
 using GarroRo.Core.Services;
 using GarroRo.Core.ViewModels;
+using Microsoft.Extensions.DependencyInjection;
 using Xunit;
 using static GarroRo.Tests.Account.StandInCabinet;
 
@@ -30,6 +31,32 @@ public class AccountRuleTests
 
         Assert.Equal(error is null ? null : Strings.ResourceManager.GetString(error), page.AmountError);
         Assert.Equal(error is null, page.CreateInvoiceCommand.CanExecute(null));
+    }
+
+    [Fact]
+    public async Task BuyOpensNoConfirmationForAQuoteReplacedDuringTheBalanceCheck()
+    {
+        await using var cabinet = await StartAsync();
+        await cabinet.FundAsync(20000);
+        using var page = ActivatorUtilities.CreateInstance<DevicesViewModel>(cabinet.App);
+        await page.RefreshCommand.ExecuteAsync(null);
+        using var asked = new ManualResetEventSlim();
+        using var release = new ManualResetEventSlim();
+        cabinet.Before = request =>
+        {
+            if (request.RequestUri!.AbsolutePath.EndsWith("/cabinet/balance")) { asked.Set(); release.Wait(); }
+            return null;
+        };
+
+        var buy = Task.Run(() => page.BuyCommand.ExecuteAsync(null), Ct);
+        asked.Wait(Ct);
+        page.SlotCount = 2;
+        await Until(() => page.Quote?.Count == 2);
+        release.Set();
+        await buy;
+
+        Assert.False(page.IsConfirmingPurchase);
+        Assert.True(page.BuyCommand.CanExecute(null));
     }
 
     /// <summary>

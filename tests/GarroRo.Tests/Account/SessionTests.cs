@@ -109,6 +109,34 @@ public class SessionTests
         Assert.Null(await cabinet.Get<ISecretStore>().ReadAsync(SessionService.RefreshTokenKey, Ct));
     }
 
+    [Fact]
+    public async Task SignOutDuringARefreshInFlightStaysSignedOut()
+    {
+        await using var cabinet = await StartAsync();
+        var session = cabinet.Get<SessionService>();
+        await session.GetSessionAsync(Ct);
+        using var answered = new ManualResetEventSlim();
+        using var release = new ManualResetEventSlim();
+        cabinet.After = (request, _) =>
+        {
+            if (request.RequestUri!.AbsolutePath.EndsWith("/auth/refresh")) { answered.Set(); release.Wait(); }
+            return null;
+        };
+
+        var refresh = Task.Run(() => session.GetAccessTokenAsync(forceRefresh: true, Ct), Ct);
+        answered.Wait(Ct);
+        var signOut = session.SignOutAsync(Ct);
+        release.Set();
+        await refresh;
+        await signOut;
+
+        Assert.Equal(SessionState.Unauthorized, session.Current.State);
+        Assert.Null(await session.GetAccessTokenAsync(forceRefresh: false, Ct));
+        Assert.Null(await cabinet.Get<ISecretStore>().ReadAsync(SessionService.RefreshTokenKey, Ct));
+        lock (cabinet.State.Sync)
+            Assert.Empty(cabinet.State.Sessions);
+    }
+
     /// <summary>A connected tunnel that notes whether the session was still up when it was taken down.</summary>
     private sealed class Tunnel(ISessionService session) : IConnectionManager
     {

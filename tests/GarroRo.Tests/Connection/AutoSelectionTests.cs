@@ -19,6 +19,18 @@ public class AutoSelectionTests
 
     private AutoServerSelection Selection() => new(_latency, _settings, _time);
 
+    /// <summary>Home over the given servers, loaded, as the app joins it to the connection and the selection.</summary>
+    private async Task<DashboardViewModel> HomeAsync(IReadOnlyList<VpnServer> servers,
+        EngineConnectionManager connection, AutoServerSelection selection)
+    {
+        var account = new FakeAccount(servers);
+        var desktop = new NoDesktop();
+        var home = new DashboardViewModel(account, desktop, account, account, _latency, connection,
+            new UnavailableDeviceService(), selection, new NavigationService(), desktop, desktop, _time);
+        await home.LoadAsync(Ct);
+        return home;
+    }
+
     [Fact]
     public async Task AutoConnectsTheFastestEligibleServerAndFailsOverWhenItDrops()
     {
@@ -30,11 +42,7 @@ public class AutoSelectionTests
         var runtime = new FakeRuntime();
         using var connection = new EngineConnectionManager(runtime, id => id, new FakeProbe(), _time);
         var selection = Selection();
-        var account = new FakeAccount(servers);
-        var desktop = new NoDesktop();
-        using var home = new DashboardViewModel(account, desktop, account, account, _latency, connection,
-            new UnavailableDeviceService(), selection, new NavigationService(), desktop, desktop, _time);
-        await home.LoadAsync(Ct);
+        using var home = await HomeAsync(servers, connection, selection);
 
         await home.ToggleAutoCommand.ExecuteAsync(null);
         Assert.True(_settings.Load().AutoEnabled);
@@ -50,6 +58,23 @@ public class AutoSelectionTests
         Assert.Equal(["slow"], (await selection.RankAsync(servers, Ct)).Select(s => s.Id));
         _time.Advance(AutoServerSelection.Cooldown);
         Assert.Equal(["fast", "slow"], (await selection.RankAsync(servers, Ct)).Select(s => s.Id));
+    }
+
+    [Fact]
+    public async Task AutoTriesTheNextServerWhenAnAttemptThrows()
+    {
+        IReadOnlyList<VpnServer> servers = [Net.Server("fast"), Net.Server("slow")];
+        _latency.Results.Add("fast", 20);
+        _latency.Results.Add("slow", 40);
+        using var connection = new EngineConnectionManager(new FakeRuntime(),
+            id => id == "fast" ? throw new FormatException("bad reserved value") : id, new FakeProbe(), _time);
+        var selection = Selection();
+        using var home = await HomeAsync(servers, connection, selection);
+
+        await home.ToggleAutoCommand.ExecuteAsync(null);
+
+        Assert.Equal((ConnectionState.Connected, "slow"), (connection.Current.State, connection.Current.Server?.Id));
+        Assert.Equal(["slow"], (await selection.RankAsync(servers, Ct)).Select(s => s.Id));
     }
 
     [Fact]

@@ -56,6 +56,35 @@ public class UpdateTransactionTests
         Assert.Equal(Strings.ResourceManager.GetString(shown, Strings.Culture), ShownAtNextStart(outcome));
     }
 
+    [Fact]
+    public async Task RollbackRunsThePreviousInstallerWhenTheNewInventoryIsInvalid()
+    {
+        var session = Directory.CreateDirectory(Path.Combine(UpdatePaths.Root, "sessions", Guid.NewGuid().ToString("N"))).FullName;
+        var install = Directory.CreateTempSubdirectory("garroro-install-").FullName;
+        var previous = Directory.CreateTempSubdirectory("garroro-previous-").FullName;
+        var failed = Path.Combine(UpdatePaths.Root, "failed-version.txt");
+        var failedBefore = File.Exists(failed) ? File.ReadAllText(failed) : null;
+        try
+        {
+            // The new version left an inventory with an entry outside the install directory.
+            File.WriteAllText(Path.Combine(install, "payload-files.json"), "[\"../outside.dll\"]");
+            File.WriteAllText(Path.Combine(previous, "setup.exe"), "#!/bin/sh\nexit 0\n");
+            File.SetUnixFileMode(Path.Combine(previous, "setup.exe"), UnixFileMode.UserRead | UnixFileMode.UserExecute);
+            var request = Path.Combine(session, "request.json");
+            UpdateJson.WriteAtomic(request, new UpdateRequest(install, previous, previous, "1.0.0", "1.1.0", "nonce", false));
+            using var execution = new GarroRo.Updater.WindowsUpdateExecution(request);
+
+            Assert.Equal(0, await execution.InstallAsync(previous: true, Ct));
+        }
+        finally
+        {
+            if (failedBefore is null) File.Delete(failed);
+            else File.WriteAllText(failed, failedBefore);
+            foreach (var directory in new[] { session, install, previous })
+                Directory.Delete(directory, recursive: true);
+        }
+    }
+
     /// <summary>
     /// The result as the updater records it in last-result.json and the app reads it back into the
     /// Settings banner.
