@@ -361,19 +361,25 @@ public sealed partial class SettingsViewModel : PageViewModel
 
             // Turning the switch on with no connection up only saves the setting; the block is
             // applied at the next connection.
-            if (!enabled)
+            try
             {
-                await _killSwitch.ReleaseAsync(cancellationToken);
+                if (!enabled)
+                {
+                    await _killSwitch.ReleaseAsync(cancellationToken);
+                }
+                else if (_connection.Current.State == ConnectionState.Connected)
+                {
+                    // Already being protected when it is switched on: the block takes effect
+                    // now rather than at the next connection.
+                    await _killSwitch.ActivateAsync(cancellationToken);
+                }
             }
-            else if (_connection.Current.State == ConnectionState.Connected)
+            finally
             {
-                // Already being protected when it is switched on: the block takes effect
-                // now rather than at the next connection.
-                await _killSwitch.ActivateAsync(cancellationToken);
+                // Refreshing afterwards updates the blocking state, which either branch may have
+                // changed, and a failed call may have left.
+                await RefreshAsync(cancellationToken);
             }
-            // Refreshing afterwards updates the blocking state, which either branch may have
-            // changed.
-            await RefreshAsync(cancellationToken);
         });
 
     /// <summary>
