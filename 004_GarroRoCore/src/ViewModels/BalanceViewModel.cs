@@ -379,9 +379,9 @@ public sealed partial class BalanceViewModel : PageViewModel
         // Spaces are stripped so group separators pass, and a period becomes the ru-RU decimal
         // comma, so "150.50" and "150,50" both parse as 150.50 rubles.
         var text = AmountText.Replace(" ", string.Empty).Replace('.', ',');
-        // Zero, negative values, amounts past a whole number of kopeks in a long and amounts with
-        // more than two decimal places (such as 10,005) are rejected rather than rounded, so the
-        // kopek amount sent is exactly what was typed.
+        // Zero, negative values, amounts too large to count in kopeks and amounts with more than
+        // two decimal places (such as 10,005) are rejected rather than rounded, so the kopek
+        // amount sent is exactly what was typed.
         if (!decimal.TryParse(text, NumberStyles.Number, CultureInfo.GetCultureInfo("ru-RU"), out var rubles)
             || rubles <= 0 || rubles > long.MaxValue / 100m || decimal.Round(rubles, 2) != rubles)
             return null;
