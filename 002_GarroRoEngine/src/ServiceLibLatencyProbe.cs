@@ -40,12 +40,10 @@ public sealed class ServiceLibLatencyProbe : ILatencyProbe
         // Servers with no profile are dropped, so the result can hold fewer entries than the list
         // passed in.
         List<(string? Id, object? Profile)> profiles = servers
-            .Select(s => (Id: s.Id, Profile: _profiles(s.Id)))
+            .Select(s => (Id: (string?)s.Id, Profile: _profiles(s.Id)))
             .Where(p => p.Profile is not null)
-            .Select(p => ((string? Id, object? Profile))(p.Id, p.Profile))
             .ToList();
         // Settings are loaded per call, so a changed ping method applies on the next measurement.
-        AppSettings settings = _settings.Load();
-        return _runtime.MeasureLatencyAsync(profiles, settings.PingMethod, cancellationToken);
+        return _runtime.MeasureLatencyAsync(profiles, _settings.Load().PingMethod, cancellationToken);
     }
 }

@@ -1,6 +1,5 @@
 using System.Threading;
 using System.Threading.Tasks;
-using GarroRo.Core.Privileged;
 using GarroRo.Core.Services;
 
 namespace GarroRo.Engine;
