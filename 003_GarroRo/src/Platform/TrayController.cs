@@ -4,12 +4,10 @@ using System;
 using System.ComponentModel;
 using System.IO;
 using Avalonia;
-using Avalonia.Collections;
 using Avalonia.Controls;
 using Avalonia.Controls.ApplicationLifetimes;
 using Avalonia.Media;
 using Avalonia.Media.Imaging;
-using Avalonia.Platform;
 using GarroRo.Core.ViewModels;
 using GarroRo.Views;
 

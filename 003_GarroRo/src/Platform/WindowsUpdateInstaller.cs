@@ -4,7 +4,6 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.Threading;
-using GarroRo.Core.Privileged;
 using GarroRo.Core.Updates;
 
 public sealed class WindowsUpdateInstaller : IUpdateInstaller

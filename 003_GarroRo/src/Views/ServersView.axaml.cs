@@ -1,7 +1,4 @@
 using Avalonia.Controls;
-using Avalonia.Controls.Primitives;
-using GarroRo.Core.ViewModels;
-using GarroRo.Core.Localization;
 
 namespace GarroRo.Views;
 
