@@ -116,7 +116,7 @@ public static class AppServices
     private static void RegisterCabinet(ServiceCollection services)
     {
         BedolagaOptions? options = BedolagaOptions.FromDeployment(
-            Environment.GetEnvironmentVariable("BEDOLAGA_API_BASE_URL"),
+            Environment.GetEnvironmentVariable(BedolagaOptions.BaseUrlVariable),
             Path.Combine(AppContext.BaseDirectory, "deployment.json"),
             out _);
 

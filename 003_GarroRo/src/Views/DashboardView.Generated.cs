@@ -8,14 +8,14 @@ using GarroRo.Core.ViewModels;
 using GarroRo.Views.CompiledXaml;
 
 // The build context and the bound properties that the server row template in DashboardView.cs
-// builds its items with: XamlClosure_7.CreateContext gives each row a context that tracks the
+// builds its items with: ServerRowTemplate.CreateContext gives each row a context that tracks the
 // elements being built, and XamlIlHelpers gives the row's compiled bindings their properties.
 
 namespace GarroRo.Views
 {
     public partial class DashboardView
     {
-        private partial class XamlClosure_7
+        private partial class ServerRowTemplate
         {
             private static XamlIlContext.Context<DashboardView> CreateContext(IServiceProvider serviceProvider) => new(serviceProvider);
         }
@@ -64,17 +64,17 @@ namespace GarroRo.Views.CompiledXaml
         private static ClrPropertyInfo Property<TTarget, TValue>(string name, Func<TTarget, TValue> get) =>
             new(name, target => get((TTarget)target), null, typeof(TValue));
 
-        public static IPropertyInfo xv() => Property(nameof(ServerItemViewModel.IsSelected), (ServerItemViewModel x) => x.IsSelected);
-        public static IPropertyInfo xx() => Property(nameof(DashboardViewModel.SelectServerCommand), (DashboardViewModel x) => x.SelectServerCommand);
-        public static IPropertyInfo xz() => Property(nameof(ServerItemViewModel.CountryName), (ServerItemViewModel x) => x.CountryName);
-        public static IPropertyInfo yb() => Property(nameof(ServerItemViewModel.CountryCode), (ServerItemViewModel x) => x.CountryCode);
-        public static IPropertyInfo yd() => Property(nameof(ServerItemViewModel.City), (ServerItemViewModel x) => x.City);
-        public static IPropertyInfo yf() => Property(nameof(ServerItemViewModel.ProtocolText), (ServerItemViewModel x) => x.ProtocolText);
-        public static IPropertyInfo yh() => Property(nameof(ServerItemViewModel.HasProtocol), (ServerItemViewModel x) => x.HasProtocol);
-        public static IPropertyInfo yj() => Property(nameof(ServerItemViewModel.IsLatencyGood), (ServerItemViewModel x) => x.IsLatencyGood);
-        public static IPropertyInfo yl() => Property(nameof(ServerItemViewModel.IsLatencyFair), (ServerItemViewModel x) => x.IsLatencyFair);
-        public static IPropertyInfo yn() => Property(nameof(ServerItemViewModel.IsLatencyPoor), (ServerItemViewModel x) => x.IsLatencyPoor);
-        public static IPropertyInfo yp() => Property(nameof(ServerItemViewModel.LatencyText), (ServerItemViewModel x) => x.LatencyText);
-        public static IPropertyInfo yr() => Property(nameof(ServerItemViewModel.SignalLevel), (ServerItemViewModel x) => x.SignalLevel);
+        public static IPropertyInfo IsSelectedProperty() => Property(nameof(ServerItemViewModel.IsSelected), (ServerItemViewModel x) => x.IsSelected);
+        public static IPropertyInfo SelectServerCommandProperty() => Property(nameof(DashboardViewModel.SelectServerCommand), (DashboardViewModel x) => x.SelectServerCommand);
+        public static IPropertyInfo CountryNameProperty() => Property(nameof(ServerItemViewModel.CountryName), (ServerItemViewModel x) => x.CountryName);
+        public static IPropertyInfo CountryCodeProperty() => Property(nameof(ServerItemViewModel.CountryCode), (ServerItemViewModel x) => x.CountryCode);
+        public static IPropertyInfo CityProperty() => Property(nameof(ServerItemViewModel.City), (ServerItemViewModel x) => x.City);
+        public static IPropertyInfo ProtocolTextProperty() => Property(nameof(ServerItemViewModel.ProtocolText), (ServerItemViewModel x) => x.ProtocolText);
+        public static IPropertyInfo HasProtocolProperty() => Property(nameof(ServerItemViewModel.HasProtocol), (ServerItemViewModel x) => x.HasProtocol);
+        public static IPropertyInfo IsLatencyGoodProperty() => Property(nameof(ServerItemViewModel.IsLatencyGood), (ServerItemViewModel x) => x.IsLatencyGood);
+        public static IPropertyInfo IsLatencyFairProperty() => Property(nameof(ServerItemViewModel.IsLatencyFair), (ServerItemViewModel x) => x.IsLatencyFair);
+        public static IPropertyInfo IsLatencyPoorProperty() => Property(nameof(ServerItemViewModel.IsLatencyPoor), (ServerItemViewModel x) => x.IsLatencyPoor);
+        public static IPropertyInfo LatencyTextProperty() => Property(nameof(ServerItemViewModel.LatencyText), (ServerItemViewModel x) => x.LatencyText);
+        public static IPropertyInfo SignalLevelProperty() => Property(nameof(ServerItemViewModel.SignalLevel), (ServerItemViewModel x) => x.SignalLevel);
     }
 }

@@ -14,6 +14,6 @@ public partial class DashboardView : UserControl
         // Each server row comes from the compiled row template in DashboardView.cs, built over a
         // root provider whose resources are the application's, as the XAML loader's are.
         ServerList.ItemTemplate = new FuncDataTemplate<ServerItemViewModel>(
-            (_, _) => (Control)XamlClosure_7.Build_1(XamlIlRuntimeHelpers.CreateRootServiceProviderV2()), true);
+            (_, _) => (Control)ServerRowTemplate.Build(XamlIlRuntimeHelpers.CreateRootServiceProviderV2()), true);
     }
 }

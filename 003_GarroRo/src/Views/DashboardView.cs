@@ -2,7 +2,6 @@ using System;
 using Avalonia;
 using Avalonia.Automation;
 using Avalonia.Controls;
-using Avalonia.Controls.Shapes;
 using Avalonia.Data;
 using Avalonia.Data.Core;
 using Avalonia.Layout;
@@ -19,9 +18,9 @@ namespace GarroRo.Views;
 
 public partial class DashboardView : UserControl
 {
-    private partial class XamlClosure_7
+    private partial class ServerRowTemplate
     {
-        public static object Build_1(IServiceProvider serviceProvider)
+        public static object Build(IServiceProvider serviceProvider)
         {
             // Builds one server row as a Button whose DataContext is the server item; the
             // dashboard view model is reached only through the enclosing ItemsControl.
@@ -50,7 +49,7 @@ public partial class DashboardView : UserControl
             button.Classes.Add("row");
             // The same property drives the "selected" class here, the "on" class of the radio
             // border and the check mark's visibility, so the three always agree.
-            StyledElementExtensions.BindClass(button, "selected", ProvideBinding(BindTo(XamlIlHelpers.xv()), "class:selected"), null);
+            StyledElementExtensions.BindClass(button, "selected", ProvideBinding(BindTo(XamlIlHelpers.IsSelectedProperty()), "class:selected"), null);
 
             // The row's own DataContext is the server, so the command comes from the first
             // ItemsControl ancestor's DataContext cast to DashboardViewModel; with no such
@@ -59,7 +58,7 @@ public partial class DashboardView : UserControl
                 .Ancestor(typeof(ItemsControl), 0)
                 .Property(StyledElement.DataContextProperty, PropertyInfoAccessorFactory.CreateAvaloniaPropertyAccessor)
                 .TypeCast<DashboardViewModel>()
-                .Property(XamlIlHelpers.xx(), PropertyInfoAccessorFactory.CreateInpcPropertyAccessor)
+                .Property(XamlIlHelpers.SelectServerCommandProperty(), PropertyInfoAccessorFactory.CreateInpcPropertyAccessor)
                 .Build());
             button.Bind(Button.CommandProperty, ProvideBinding(commandBinding, Button.CommandProperty));
             // An empty binding path passes the row's whole DataContext, the server item, as the
@@ -67,29 +66,29 @@ public partial class DashboardView : UserControl
             button.Bind(Button.CommandParameterProperty, ProvideBinding(new CompiledBindingExtension(), Button.CommandParameterProperty));
             // The automation name uses the same property as the visible name text, so screen
             // readers announce the server by its shown name.
-            button.Bind(AutomationProperties.NameProperty, ProvideBinding(BindTo(XamlIlHelpers.xz()), AutomationProperties.NameProperty));
+            button.Bind(AutomationProperties.NameProperty, ProvideBinding(BindTo(XamlIlHelpers.CountryNameProperty()), AutomationProperties.NameProperty));
 
             Grid grid = new Grid();
             grid.BeginInit();
             button.Content = grid;
             context.PushParent(grid);
-            // Six columns: flag, details spanning a fixed column plus the star column, latency,
+            // Six columns: flag, details spanning an Auto column plus the star column, latency,
             // signal bars, radio; only the star column absorbs extra width.
             grid.ColumnDefinitions = new ColumnDefinitions
             {
-                new ColumnDefinition(new GridLength(0.0, GridUnitType.Auto)),
-                new ColumnDefinition(new GridLength(0.0, GridUnitType.Auto)),
-                new ColumnDefinition(new GridLength(1.0, GridUnitType.Star)),
-                new ColumnDefinition(new GridLength(0.0, GridUnitType.Auto)),
-                new ColumnDefinition(new GridLength(0.0, GridUnitType.Auto)),
-                new ColumnDefinition(new GridLength(0.0, GridUnitType.Auto))
+                new ColumnDefinition(GridLength.Auto),
+                new ColumnDefinition(GridLength.Auto),
+                new ColumnDefinition(GridLength.Star),
+                new ColumnDefinition(GridLength.Auto),
+                new ColumnDefinition(GridLength.Auto),
+                new ColumnDefinition(GridLength.Auto)
             };
 
             CountryFlag countryFlag = new CountryFlag();
             countryFlag.BeginInit();
             grid.Children.Add(countryFlag);
             context.PushParent(countryFlag);
-            countryFlag.Bind(CountryFlag.CodeProperty, ProvideBinding(BindTo(XamlIlHelpers.yb()), CountryFlag.CodeProperty));
+            countryFlag.Bind(CountryFlag.CodeProperty, ProvideBinding(BindTo(XamlIlHelpers.CountryCodeProperty()), CountryFlag.CodeProperty));
             countryFlag.Width = 34.0;
             countryFlag.Height = 23.0;
             countryFlag.VerticalAlignment = VerticalAlignment.Center;
@@ -122,7 +121,7 @@ public partial class DashboardView : UserControl
             context.PushParent(nameText);
             nameText.FontSize = 16.0;
             nameText.FontWeight = FontWeight.SemiBold;
-            nameText.Bind(TextBlock.TextProperty, ProvideBinding(BindTo(XamlIlHelpers.xz()), TextBlock.TextProperty));
+            nameText.Bind(TextBlock.TextProperty, ProvideBinding(BindTo(XamlIlHelpers.CountryNameProperty()), TextBlock.TextProperty));
             context.PopParent();
             nameText.EndInit();
 
@@ -133,7 +132,7 @@ public partial class DashboardView : UserControl
             secondaryText.Classes.Add("secondary");
             secondaryText.FontSize = 16.0;
             secondaryText.TextTrimming = TextTrimming.CharacterEllipsis;
-            secondaryText.Bind(TextBlock.TextProperty, ProvideBinding(BindTo(XamlIlHelpers.yd()), TextBlock.TextProperty));
+            secondaryText.Bind(TextBlock.TextProperty, ProvideBinding(BindTo(XamlIlHelpers.CityProperty()), TextBlock.TextProperty));
             context.PopParent();
             secondaryText.EndInit();
             context.PopParent();
@@ -144,10 +143,10 @@ public partial class DashboardView : UserControl
             detailsPanel.Children.Add(protocolText);
             context.PushParent(protocolText);
             protocolText.Classes.Add("protocol");
-            protocolText.Bind(TextBlock.TextProperty, ProvideBinding(BindTo(XamlIlHelpers.yf()), TextBlock.TextProperty));
+            protocolText.Bind(TextBlock.TextProperty, ProvideBinding(BindTo(XamlIlHelpers.ProtocolTextProperty()), TextBlock.TextProperty));
             // The protocol line is hidden by its own bound flag rather than by empty text, so the
             // details keep their height only when a protocol is shown.
-            protocolText.Bind(Visual.IsVisibleProperty, ProvideBinding(BindTo(XamlIlHelpers.yh()), Visual.IsVisibleProperty));
+            protocolText.Bind(Visual.IsVisibleProperty, ProvideBinding(BindTo(XamlIlHelpers.HasProtocolProperty()), Visual.IsVisibleProperty));
             context.PopParent();
             protocolText.EndInit();
             context.PopParent();
@@ -163,10 +162,10 @@ public partial class DashboardView : UserControl
             latencyText.Classes.Add("latency");
             // Three independent class bindings grade latency; the styles expect at most one of
             // good, fair or poor to be true at a time.
-            StyledElementExtensions.BindClass(latencyText, "good", ProvideBinding(BindTo(XamlIlHelpers.yj()), "class:good"), null);
-            StyledElementExtensions.BindClass(latencyText, "fair", ProvideBinding(BindTo(XamlIlHelpers.yl()), "class:fair"), null);
-            StyledElementExtensions.BindClass(latencyText, "poor", ProvideBinding(BindTo(XamlIlHelpers.yn()), "class:poor"), null);
-            latencyText.Bind(TextBlock.TextProperty, ProvideBinding(BindTo(XamlIlHelpers.yp()), TextBlock.TextProperty));
+            StyledElementExtensions.BindClass(latencyText, "good", ProvideBinding(BindTo(XamlIlHelpers.IsLatencyGoodProperty()), "class:good"), null);
+            StyledElementExtensions.BindClass(latencyText, "fair", ProvideBinding(BindTo(XamlIlHelpers.IsLatencyFairProperty()), "class:fair"), null);
+            StyledElementExtensions.BindClass(latencyText, "poor", ProvideBinding(BindTo(XamlIlHelpers.IsLatencyPoorProperty()), "class:poor"), null);
+            latencyText.Bind(TextBlock.TextProperty, ProvideBinding(BindTo(XamlIlHelpers.LatencyTextProperty()), TextBlock.TextProperty));
             context.PopParent();
             latencyText.EndInit();
 
@@ -175,7 +174,7 @@ public partial class DashboardView : UserControl
             grid.Children.Add(signalBars);
             context.PushParent(signalBars);
             Grid.SetColumn(signalBars, 4);
-            signalBars.Bind(SignalBars.LevelProperty, ProvideBinding(BindTo(XamlIlHelpers.yr()), SignalBars.LevelProperty));
+            signalBars.Bind(SignalBars.LevelProperty, ProvideBinding(BindTo(XamlIlHelpers.SignalLevelProperty()), SignalBars.LevelProperty));
             signalBars.Width = 22.0;
             signalBars.Height = 17.0;
             // The 40-unit right margin keeps the signal bars clear of the radio column.
@@ -190,7 +189,7 @@ public partial class DashboardView : UserControl
             context.PushParent(radio);
             Grid.SetColumn(radio, 5);
             radio.Classes.Add("radio");
-            StyledElementExtensions.BindClass(radio, "on", ProvideBinding(BindTo(XamlIlHelpers.xv()), "class:on"), null);
+            StyledElementExtensions.BindClass(radio, "on", ProvideBinding(BindTo(XamlIlHelpers.IsSelectedProperty()), "class:on"), null);
             radio.VerticalAlignment = VerticalAlignment.Center;
 
             Path checkMark = new Path();
@@ -210,8 +209,7 @@ public partial class DashboardView : UserControl
             {
                 checkMark.Data = checkIcon as Geometry;
             }
-            // uint.MaxValue is 0xFFFFFFFF, opaque white, read as ARGB.
-            checkMark.Stroke = new ImmutableSolidColorBrush(uint.MaxValue);
+            checkMark.Stroke = new ImmutableSolidColorBrush(Colors.White);
             checkMark.StrokeThickness = 2.4;
             checkMark.StrokeLineCap = PenLineCap.Round;
             checkMark.StrokeJoin = PenLineJoin.Round;
@@ -220,7 +218,7 @@ public partial class DashboardView : UserControl
             // Uniform stretch scales the icon geometry into the 12 by 10 box whatever its own
             // coordinate size.
             checkMark.Stretch = Stretch.Uniform;
-            checkMark.Bind(Visual.IsVisibleProperty, ProvideBinding(BindTo(XamlIlHelpers.xv()), Visual.IsVisibleProperty));
+            checkMark.Bind(Visual.IsVisibleProperty, ProvideBinding(BindTo(XamlIlHelpers.IsSelectedProperty()), Visual.IsVisibleProperty));
             context.PopParent();
             checkMark.EndInit();
             context.PopParent();

@@ -6,7 +6,7 @@ namespace GarroRo.Views
     {
         public SubscriptionView()
         {
-            InitializeComponent(true);
+            InitializeComponent();
         }
     }
 }
