@@ -168,13 +168,13 @@ public sealed class BedolagaDeviceService : IDeviceService
             // Success counts only if the limit is at least the confirmed limit plus the count. For
             // example, a limit of 3 plus 2 slots needs 5 or more. The price and balance stay
             // unknown.
-            if (status.Subscription?.DeviceLimit is { } confirmedLimit
-                && confirmedLimit >= confirmed.CurrentLimit + confirmed.Count)
+            if (status.Subscription?.DeviceLimit is { } newLimit
+                && newLimit >= confirmed.CurrentLimit + confirmed.Count)
             {
                 Changed?.Invoke(this, EventArgs.Empty);
                 return new DeviceSlotPurchase(
                     PurchaseOutcome.Completed,
-                    NewLimit: confirmedLimit,
+                    NewLimit: newLimit,
                     ChargedKopeks: null,
                     BalanceKopeks: null);
             }

@@ -112,7 +112,7 @@ public sealed partial class BedolagaStoreService : IStoreService
     /// тариф или подписка стала активной — покупка завершена. Иначе исход неизвестен.
     /// </summary>
     private async Task<TariffPurchaseResult> ReconcileAsync(
-        ValueTuple<int, int> key, SubscriptionDto? before)
+        (int Tariff, int Period) key, SubscriptionDto? before)
     {
         try
         {
@@ -138,7 +138,7 @@ public sealed partial class BedolagaStoreService : IStoreService
         return new TariffPurchaseResult(PurchaseOutcome.Unknown, null, null);
     }
 
-    private TariffPurchaseResult Settled(ValueTuple<int, int> key, TariffPurchaseResult result)
+    private TariffPurchaseResult Settled((int Tariff, int Period) key, TariffPurchaseResult result)
     {
         // Completion frees the tariff and period, so the next quote for them gets a new key.
         _unsettled.Remove(key);

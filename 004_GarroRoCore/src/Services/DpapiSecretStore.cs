@@ -71,7 +71,7 @@ public sealed class DpapiSecretStore : ISecretStore
         // The file name is the first 32 hex characters (128 bits) of the key's SHA-256, so any key
         // string gives a valid, fixed-length name.
         var hash = Convert.ToHexString(
-            System.Security.Cryptography.SHA256.HashData(Encoding.UTF8.GetBytes(key))).Substring(0, 32);
+            SHA256.HashData(Encoding.UTF8.GetBytes(key))).Substring(0, 32);
         return Path.Combine(_directory, $"{hash}.bin");
     }
 }

@@ -1,9 +1,3 @@
-using System.Net.Http;
-using System.Security.Cryptography;
-using System.Text.Json;
-using GarroRo.Core.PlatformSupport;
-using GarroRo.Core.Services;
-
 namespace GarroRo.Core.Updates;
 
 /// <summary>

@@ -195,7 +195,6 @@ public sealed partial class DashboardViewModel : PageViewModel, IDisposable
         ServersState = ListState.Loading;
         ServersMessage = Strings.ServersLoading;
 
-        bool signedIn;
         try
         {
             _session = await _sessionService.GetSessionAsync(cancellationToken);
@@ -208,7 +207,7 @@ public sealed partial class DashboardViewModel : PageViewModel, IDisposable
         // The state is recorded before the await below so that a session change arriving during
         // the load can be detected afterwards.
         var loadedFor = _session.State;
-        signedIn = loadedFor == SessionState.Authenticated;
+        var signedIn = loadedFor == SessionState.Authenticated;
         ApplySessionToCards();
 
         try
@@ -329,7 +328,7 @@ public sealed partial class DashboardViewModel : PageViewModel, IDisposable
 
         // Only a signed-in page that has loaded once and is not loading right now refreshes itself.
         if (_session.State != SessionState.Authenticated ||
-            _lastLoadStarted is not { } sentAt ||
+            _lastLoadStarted is not { } loadStarted ||
             LoadCommand.IsRunning || SyncAccountCommand.IsRunning)
         {
             return;
@@ -338,14 +337,14 @@ public sealed partial class DashboardViewModel : PageViewModel, IDisposable
         var tick = _time.GetUtcNow();
         // Example: a load started at 10:00 with the account synced at 10:28 reloads fully at
         // 10:30, and the full reload takes precedence over the sync.
-        if (tick - sentAt >= SyncInterval)
+        if (tick - loadStarted >= SyncInterval)
         {
             LoadCommand.ExecuteAsync(null);
             return;
         }
 
         // Between full reloads the subscription alone is read again, more often.
-        if (tick - (_lastAccountSync ?? sentAt) >= AccountSyncInterval)
+        if (tick - (_lastAccountSync ?? loadStarted) >= AccountSyncInterval)
         {
             SyncAccountCommand.ExecuteAsync(null);
         }

@@ -322,9 +322,9 @@ public sealed partial class SettingsViewModel : PageViewModel
     {
         await RunAsync(async () =>
         {
-            var status = await _installer.InstallAsync(cancellationToken);
+            var installed = await _installer.InstallAsync(cancellationToken);
             // A false result from the installer is shown as an error; it is not thrown.
-            if (!status)
+            if (!installed)
                 ErrorText = Strings.ServiceInstallFailed;
 
             // Refreshes even when installation reported failure, so the status line follows the

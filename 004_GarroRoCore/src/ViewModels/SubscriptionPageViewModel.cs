@@ -121,10 +121,7 @@ public sealed partial class SubscriptionPageViewModel(
                 return;
             }
 
-            var card = Card;
-            // Reading Card into a local before the await keeps the same card instance whether or
-            // not the fetch succeeds.
-            card.Apply(await _subscription.GetSubscriptionAsync(cancellationToken), _time.GetUtcNow(), signedIn: true);
+            Card.Apply(await _subscription.GetSubscriptionAsync(cancellationToken), _time.GetUtcNow(), signedIn: true);
             IsLoaded = true;
             // A successful card load is the only place that lifts the unknown-charge block set
             // after a renewal.
