@@ -4,7 +4,7 @@ using System.Text.RegularExpressions;
 
 namespace GarroRo.Core.Bedolaga;
 
-/// <summary>Immutable configuration for <see cref="BedolagaCabinetClient"/>.</summary>
+/// <summary>Immutable configuration for <see cref="BedolagaCabinetApi"/>.</summary>
 public sealed partial record BedolagaOptions
 {
     /// <summary>Environment variable that may carry the absolute base URL; tests and one-off runs

@@ -5,7 +5,7 @@ namespace GarroRo.Core.Connection;
 
 /// <summary>
 /// Decides which server "Fastest" should connect to: the one that currently
-/// responds best (spec §4.5).
+/// responds best.
 ///
 /// Three rules shape the decision:
 ///   - Russian servers never qualify for automatic selection. They stay

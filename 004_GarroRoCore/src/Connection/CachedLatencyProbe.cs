@@ -4,7 +4,7 @@ using GarroRo.Core.Services;
 namespace GarroRo.Core.Connection;
 
 /// <summary>
-/// Measurements are expensive (spec §4.5). So a result is reused while it's
+/// Measurements are expensive. So a result is reused while it's
 /// fresh, and bursts of concurrent callers share one measuring pass instead of
 /// each running their own.
 ///

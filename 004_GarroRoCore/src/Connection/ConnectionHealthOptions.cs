@@ -1,7 +1,7 @@
 namespace GarroRo.Core.Connection;
 
 /// <summary>
-/// How often the tunnel and the engine are checked once connected (spec §4.5).
+/// How often the tunnel and the engine are checked once connected.
 ///
 /// Separate cadences, because the two probes are not equally expensive: the engine
 /// liveness check is cheap, while the tunnel check goes *through* the edge — so it

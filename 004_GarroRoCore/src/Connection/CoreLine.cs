@@ -2,7 +2,7 @@ namespace GarroRo.Core.Connection;
 
 /// <summary>
 /// Handling of single output lines a proxy core prints while it runs (sing-box
-/// INFO/ERROR, spec §4.5 diagnostics).
+/// INFO/ERROR).
 /// </summary>
 public static class CoreLine
 {

@@ -227,7 +227,7 @@ public sealed class EngineConnectionManager(
     /// <summary>
     /// Watches an established connection.
     ///
-    /// Two failure modes, checked on different cadences (spec §4.5):
+    /// Two failure modes, checked on different cadences:
     ///   process — the core died. Cheap, so it is checked every tick.
     ///   tunnel  — the core runs but can no longer reach the edge. Expensive, so it
     ///             has its own, slower window, and only runs while the core is alive.
@@ -301,7 +301,7 @@ public sealed class EngineConnectionManager(
     }
 
     /// <summary>
-    /// The tunnel check with its own, much shorter deadline (spec §4.5).
+    /// The tunnel check with its own, much shorter deadline.
     ///
     /// A healthy tunnel answers in milliseconds, so the timeout costs nothing on the
     /// good path — it buys a drop decision in seconds instead of a full dial window.

@@ -1,7 +1,7 @@
 namespace GarroRo.Core.Connection;
 
 /// <summary>
-/// Raised when a core (sing-box/Xray) fails to start or exits with an error (spec §4.5).
+/// Raised when a core (sing-box/Xray) fails to start or exits with an error.
 /// Caught by <see cref="EngineConnectionManager"/> and reported as a
 /// <c>ConnectionState.Failed</c> snapshot.
 /// </summary>

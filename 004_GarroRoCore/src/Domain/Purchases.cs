@@ -1,15 +1,9 @@
 namespace GarroRo.Core.Domain;
 
 /// <summary>
-/// A store purchase requested by the account (remnawave-account's catalog + pay + tariffs endpoints).
-/// The wire adapter speaks the endpoint contracts; the viewmodel decides how the outcome is presented.
-/// </summary>
-
-/// <summary>
-/// The result of a purchase call. <see cref="Outcome"/> is what most callers branch on: <c>Switched</c> /
-/// <c>Purchased</c> mean the SUBSCRIPTION carries the request from the call onwards (new devices and traffic
-/// included); <c>NeedsPayment</c> means the order is waiting for a payment-system payment — the client polls for
-/// the resulting change (<see cref="SubscriptionMonitor"/>).
+/// The result of a purchase call. <see cref="Outcome"/> is what most callers branch on. When a lost
+/// answer was reconciled against the subscription, <see cref="NewLimit"/> is known but the charge and
+/// balance stay null.
 /// </summary>
 public sealed record DeviceSlotPurchase(PurchaseOutcome Outcome, int? NewLimit, long? ChargedKopeks, long? BalanceKopeks);
 
@@ -29,9 +23,9 @@ public sealed class DevicePurchaseException(
     /// </summary>
     public string? Detail { get; } = detail;
 
-    /// <summary>For <see cref="DevicePurchaseError.QuoteChanged"/> — the quote the endpoint wants to be accepted instead.</summary>
+    /// <summary>For <see cref="DevicePurchaseError.PriceChanged"/> — the quote the endpoint wants to be accepted instead.</summary>
     public DeviceSlotQuote? NewQuote { get; } = newQuote;
 
-    /// <summary>For <see cref="DevicePurchaseError.InsufficientBalance"/> — what the balance actually was.</summary>
+    /// <summary>For <see cref="DevicePurchaseError.InsufficientFunds"/> — what the balance actually was.</summary>
     public long? BalanceKopeks { get; } = balanceKopeks;
 }

@@ -5,7 +5,7 @@ namespace GarroRo.Core.Domain;
 /// touches this token: the core stores it, attaches it to every call and drops it on <see cref="SessionState.Unauthorized"/>.
 /// </summary>
 
-/// <summary>What the account's <c>GET /api/auth/me</c> returns — just enough to greet the user.</summary>
+/// <summary>What the account's <c>GET cabinet/auth/me</c> returns — just enough to greet the user.</summary>
 public sealed record AccountProfile(string? DisplayName, long? TelegramId);
 
 /// <summary>The session core's current answer to "who is logged in".</summary>

@@ -5,7 +5,7 @@ namespace GarroRo.Core.Domain;
 /// the user's balance and subscription state.
 /// </summary>
 
-/// <summary>What remnawave-account's <c>GET /api/store/catalog</c> returns.</summary>
+/// <summary>Built from the cabinet's <c>GET cabinet/subscription/purchase-options</c>.</summary>
 public sealed record StoreCatalog(
     bool TariffsMode,
     IReadOnlyList<StoreTariff> Tariffs,

@@ -2,7 +2,7 @@ namespace GarroRo.Core.Domain;
 
 /// <summary>Текущее состояние подписки пользователя.</summary>
 /// <param name="Status">Статус загрузки/доступности.</param>
-/// <param name="Info">Заполнен только для <see cref="SubscriptionStatus.Loaded"/>.</param>
+/// <param name="Info">Заполнен, когда подписка есть: <see cref="SubscriptionStatus.Active"/>, <see cref="SubscriptionStatus.Expired"/>, <see cref="SubscriptionStatus.Suspended"/>.</param>
 /// <param name="Error">Человекочитаемая причина для <see cref="SubscriptionStatus.Error"/>.</param>
 public sealed record SubscriptionSnapshot(
     SubscriptionStatus Status,

@@ -3,7 +3,7 @@ using GarroRo.Core.Domain;
 namespace GarroRo.Core.Services;
 
 /// <summary>
-/// Single source of truth for per-server delay (PRODUCT.md §5.28, TK-008). The
+/// Single source of truth for per-server delay. The
 /// Network icon (TCP dial — what actually breaks), the Servers list and the order
 /// between them all measure in one way; before this the icon flagged a node as
 /// unreachable while the Servers list still showed a healthy-looking delay, because
@@ -25,7 +25,7 @@ public interface ILatencyProbe
     /// <summary>
     /// Drops every consumer's probe gate, so the next <see cref="MeasureAsync"/> really
     /// runs. For the one situation that must beat the 30 s/120 s cooldowns: the user's
-    /// subscription changed (TK-035) — a fresh link is a fresh set of nodes and the last
+    /// subscription changed — a fresh link is a fresh set of nodes and the last
     /// sweep measured the old one.
     /// </summary>
     public void Invalidate();

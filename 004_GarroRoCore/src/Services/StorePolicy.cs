@@ -17,7 +17,7 @@ public static class StorePolicy
     {
         if (!catalog.TariffsMode)
             // One tariff (or none): there is nothing to browse — the VPN card handles
-            // getting a subscription at all (PRODUCT.md §5.2).
+            // getting a subscription at all.
             return StoreAction.InCabinet;
 
         // A tariff with no periods cannot be bought even if it is flagged available.
@@ -32,7 +32,7 @@ public static class StorePolicy
         // InCabinet.
         return catalog.SubscriptionStatus switch
         {
-            // A subscription to show — always the current tariff (PRODUCT.md §5.13).
+            // A subscription to show — always the current tariff.
             "active" or "limited" => tariff.IsCurrent ? StoreAction.Renew : StoreAction.InCabinet,
             // Never had one, or it is off: buying is the whole point of this screen.
             "expired" or null or "trial" => StoreAction.Buy,

@@ -10,7 +10,7 @@ public sealed class UnavailableConnectionManager : IConnectionManager
     public event EventHandler<ConnectionSnapshot>? StateChanged { add { } remove { } }
 
     public Task ConnectAsync(VpnServer server, CancellationToken cancellationToken)
-        => throw new NotSupportedException("VPN engine adapter is not integrated yet (M4).");
+        => throw new NotSupportedException("VPN engine adapter is not integrated yet.");
 
     public Task DisconnectAsync(CancellationToken cancellationToken)
         => Task.CompletedTask;

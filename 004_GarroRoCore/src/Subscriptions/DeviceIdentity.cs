@@ -3,7 +3,7 @@ using System.Text;
 
 namespace GarroRo.Core.Subscriptions;
 
-/// <summary>Client identity sent with every subscription request. COMP_EXTERNAL_PANELS_v1_1.md §4.6.</summary>
+/// <summary>Client identity sent with every subscription request.</summary>
 public sealed record DeviceIdentity(string Hwid, string Os, string OsVersion, string Model)
 {
     public IEnumerable<KeyValuePair<string, string>> Headers()

@@ -23,7 +23,7 @@ public sealed class BlockedAddressException : IOException
 /// <summary>
 /// Downloads subscription text: https only, a bounded response, re-validation of every redirect
 /// target (a public panel must not be usable as an SSRF pivot into a private network), and transient
-/// failures retried with backoff. COMP_EXTERNAL_PANELS_v1_1.md §CP-9.
+/// failures retried with backoff.
 /// </summary>
 public sealed class SubscriptionFeedClient : ISubscriptionFeed
 {
@@ -98,7 +98,7 @@ public sealed class SubscriptionFeedClient : ISubscriptionFeed
 
     /// <summary>
     /// A link that names its host must name a public address; otherwise the resolved address is checked
-    /// when the connection is made. COMP_EXTERNAL_PANELS_v1_1.md §CP-9.
+    /// when the connection is made.
     /// </summary>
     public static bool IsAcceptableLink(Uri url)
         => url.IsAbsoluteUri && url.Scheme == Uri.UriSchemeHttps
@@ -133,7 +133,7 @@ public sealed class SubscriptionFeedClient : ISubscriptionFeed
     /// <summary>
     /// Resolves the endpoint and connects to the first public address it resolves to. The single
     /// place where the name a redirect gives and the address it resolves to are the same thing, which is
-    /// all DNS rebinding asks of a connection check. COMP_EXTERNAL_PANELS_v1_1.md §CP-9.
+    /// all DNS rebinding asks of a connection check.
     /// </summary>
     private static async ValueTask<Stream> ConnectToPublicAddressAsync(
         SocketsHttpConnectionContext context,
@@ -150,7 +150,7 @@ public sealed class SubscriptionFeedClient : ISubscriptionFeed
         else
         {
             // No AddressFamily: pinning InterNetwork here would refuse a perfectly public
-            // AAAA-only host for no reason. COMP_EXTERNAL_PANELS_v1_1.md §CP-9.
+            // AAAA-only host for no reason.
             resolved = await Dns.GetHostAddressesAsync(host, cancellationToken);
         }
         // Private addresses in a mixed answer are skipped rather than failing the host; only an

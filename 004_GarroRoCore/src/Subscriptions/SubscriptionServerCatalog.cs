@@ -8,7 +8,7 @@ using GarroRo.Core.Services;
 namespace GarroRo.Core.Subscriptions;
 
 /// <summary>
-/// Bedolaga server list as seen through a share link (COMP_EXTERNAL_PANELS_v1_1.md §4.3, §4.5.1, CP-4).
+/// Bedolaga server list as seen through a share link.
 /// Parsed configs are kept per server id for the engine.
 /// </summary>
 public sealed class SubscriptionServerCatalog : IServerCatalog
@@ -115,7 +115,7 @@ public sealed class SubscriptionServerCatalog : IServerCatalog
 
     /// <summary>
     /// Some panels serve Xray-JSON profiles from <c>{sub}/json</c>; fall back to the base link when the
-    /// panel does not expose one. An SSRF block still aborts everything (COMP_EXTERNAL_PANELS_v1_1.md §CP-9).
+    /// panel does not expose one. An SSRF block still aborts everything.
     /// </summary>
     private async Task<SubscriptionParseResult?> TryJsonAsync(Uri url, CancellationToken cancellationToken)
     {
@@ -143,8 +143,8 @@ public sealed class SubscriptionServerCatalog : IServerCatalog
 
     private IReadOnlyList<VpnServer> Publish(SubscriptionParseResult result)
     {
-        // An envelope with messages and no profiles is a panel refusing this device (COMP_EXTERNAL_PANELS_v1_1.md
-        // §CP-9): surface its words to the user instead of a generic failure, and keep the previously
+        // An envelope with messages and no profiles is a panel refusing this device:
+        // surface its words to the user instead of a generic failure, and keep the previously
         // imported servers since no refresh may replace a working list with nothing.
         if (result.Entries.Count > 0 && !result.Entries.Any(IsRealServer))
         {

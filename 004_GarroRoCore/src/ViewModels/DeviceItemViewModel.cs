@@ -6,7 +6,7 @@ using GarroRo.Core.Localization;
 
 namespace GarroRo.Core.ViewModels;
 
-/// <summary>Une carte de la liste des appareils autorisés.</summary>
+/// <summary>Карточка в списке авторизованных устройств.</summary>
 public sealed partial class DeviceItemViewModel : ObservableObject
 {
 	public DeviceItemViewModel(DeviceInfo device)
@@ -18,7 +18,7 @@ public sealed partial class DeviceItemViewModel : ObservableObject
 
 	public string Name => Device.Name;
 
-	/// <summary>Ligne secondaire : plateforme · vu le … (si renseignées).</summary>
+	/// <summary>Вторая строка: платформа · последний вход … (если известны).</summary>
 	public string Details
 	{
 		get
@@ -38,7 +38,7 @@ public sealed partial class DeviceItemViewModel : ObservableObject
 
 	public string ThisComputerText => Strings.DeviceThisComputer;
 
-	/// <summary>Texte de confirmation du bouton poubelle (inline, non spammant).</summary>
+	/// <summary>Текст подтверждения кнопки удаления, прямо в карточке.</summary>
 	public string ConfirmText => IsThisComputer
 		? Strings.DeviceDeleteThisConfirm
 		: DisplayFormat.Format(Strings.DeviceDeleteConfirm, Name);

@@ -15,7 +15,7 @@ namespace GarroRo.Core.ViewModels;
 /// </summary>
 public sealed partial class DevicesViewModel : PageViewModel, IDisposable
 {
-    // Bedolaga's fallback cap when the quote's max_devices is unavailable.
+    // Bedolaga's fallback cap when the quote's can_add is unavailable.
     private const int FallbackMaxSlots = 10;
 
     private readonly IDeviceService _devices;

@@ -15,8 +15,7 @@ namespace GarroRo.Core.ViewModels;
 
 /// <summary>
 /// Server-agnostic controls: the running service state and the two privileged
-/// protection modes. Editing a server stays on <see cref="ServerCardViewModel"/>
-/// and the Add/Import sidebar, so this screen only ever touches protection.
+/// protection modes, RU-direct routing, the ping method, updates and About.
 /// </summary>
 public sealed partial class SettingsViewModel : PageViewModel
 {

@@ -12,7 +12,7 @@ namespace GarroRo.Core.ViewModels;
 
 /// <summary>
 /// "Купить тариф": the tariff catalogue from
-/// /cabinet/balance/tariffs/available-for-purchase (<see cref="StorePurchase"/>).
+/// cabinet/subscription/purchase-options (<see cref="IStoreService.GetCatalogAsync"/>).
 /// An empty catalogue is the honest state on a tariff-free panel and stays
 /// useful — the balance row with its top-up. Renewing a tariff the user
 /// holds is done on the Subscription screen, which shows the current one.
